@@ -473,4 +473,11 @@ namespace ZombieDefense
             bgmFadeRoutine = null;
         }
     }
+
+    /// <summary>Mixer bus an audio source is routed to: background music or sound effects.</summary>
+    public enum GameAudioBus
+    {
+        Bgm,
+        Se
+    }
 }

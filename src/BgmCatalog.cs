@@ -186,4 +186,19 @@ namespace ZombieDefense
             currentTrack = BgmTrack.None;
         }
     }
+
+    /// <summary>Background music tracks; None means no track is playing.</summary>
+    public enum BgmTrack
+    {
+        None,
+        Title,
+        Stage01,
+        Stage02,
+        Stage03,
+        Stage04,
+        Stage05,
+        Shop,
+        GameOver,
+        Ending
+    }
 }

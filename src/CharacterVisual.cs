@@ -910,4 +910,23 @@ namespace ZombieDefense
             public WeaponPartAdjustment Clone() { return new WeaponPartAdjustment { offset = offset, pivot = pivot, scale = scale, rotation = rotation, sortingOrder = sortingOrder, muzzleOffset = muzzleOffset }; }
         }
     }
+
+    /// <summary>Which kind of character a visual or hitbox set is built for.</summary>
+    public enum CharacterVisualKind
+    {
+        Player,
+        Npc,
+        Zombie
+    }
+
+    /// <summary>Animated character parts P1 to P5, plus the held weapon.</summary>
+    public enum CharacterPartType
+    {
+        HeadBody,
+        RightArm,
+        LeftArm,
+        RightLeg,
+        LeftLeg,
+        Weapon
+    }
 }

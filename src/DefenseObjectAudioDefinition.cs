@@ -194,4 +194,11 @@ namespace ZombieDefense
             AudioManager.Instance.RegisterSource(source, GameAudioBus.Se, 1f, false);
         }
     }
+
+    /// <summary>Kind of defended object a sound definition belongs to.</summary>
+    public enum DefenseObjectAudioKind
+    {
+        Barrier,
+        Communication
+    }
 }

@@ -133,4 +133,12 @@ namespace ZombieDefense
                 this);
         }
     }
+
+    /// <summary>Voice blip played per typed character; Silent plays nothing.</summary>
+    public enum DialogueSoundType
+    {
+        Normal,
+        Radio,
+        Silent
+    }
 }

@@ -399,4 +399,13 @@ namespace ZombieDefense
             typewriterSubscribed = false;
         }
     }
+
+    /// <summary>Progress of the current dialogue line.</summary>
+    public enum DialogueState
+    {
+        Idle,
+        Typing,
+        WaitingInput,
+        Finished
+    }
 }

@@ -75,7 +75,7 @@ namespace ZombieDefense
 
         private void Awake()
         {
-            helicopterSource = AudioManager.Instance.CreateSource(gameObject, GameAudioBus.Se);
+            helicopterSource = AudioManager.Instance.CreateSource(gameObject, GameAudioBus.Se, 0f);
             audioCatalog = EndingAudioCatalog.LoadDefault();
         }
 

@@ -1364,4 +1364,22 @@ namespace ZombieDefense
             Destroyed
         }
     }
+
+    /// <summary>Enemy variants; each has its own stats, prefab and behaviour.</summary>
+    public enum EnemyType
+    {
+        Normal,
+        Fast,
+        Tank,
+        Burster,
+        EnhancedNormal,
+        Mutant
+    }
+
+    /// <summary>Whether an enemy is still outside or has entered the interior.</summary>
+    public enum EnemyLocationKind
+    {
+        Outside,
+        Interior
+    }
 }

@@ -1008,7 +1008,7 @@ namespace ZombieDefense
             savedBarrierHps = BarrierManager.BuildFullHpArray(CurrentDay, BarrierMaxHp);
             savedBarrierStates = BarrierManager.BuildFullStateArray(CurrentDay, BarrierMaxHp, savedBarrierHps);
             // Live barriers are updated only if a battle world exists.
-            Barriers?.SetAllMaximumHp(BarrierMaxHp, restoreHp: true);
+            Barriers?.SetAllMaximumHp(BarrierMaxHp, refill: true);
             UI.ShowPreparation();
             return true;
         }
@@ -2316,5 +2316,41 @@ namespace ZombieDefense
             return keyboard != null && keyboard.escapeKey.wasPressedThisFrame;
         }
 
+    }
+
+    public enum GameState
+    {
+        Title,
+        GenderSelection,
+        Tutorial,
+        Battle,
+        Paused,
+        Result,
+        Story,
+        GameOver,
+        Preparation,
+        Ending
+    }
+
+    public enum PlayerGender
+    {
+        Male,
+        Female
+    }
+
+    public enum WeaponUpgradeType
+    {
+        Damage,
+        FireRate,
+        Capacity,
+        Reload
+    }
+
+    public enum NpcFacilityType
+    {
+        ShootingRange,
+        MaintenanceBench,
+        CustomWorkshop,
+        TrainingRoom
     }
 }

@@ -225,4 +225,18 @@ namespace ZombieDefense
             return GetBodyLayer();
         }
     }
+
+    /// <summary>Role of a collider tracked by a HitboxController or tagged by a HitboxReference.</summary>
+    public enum HitboxKind
+    {
+        Body,
+        Hurt,
+        Attack,
+        GroundCheck,
+        Interaction,
+        Explosion,
+        Barrier,
+        Equipment,
+        Projectile
+    }
 }

@@ -60,4 +60,13 @@ namespace ZombieDefense
         public string npcId;
         public bool activated;
     }
+
+    /// <summary>How far an NPC has progressed, derived from NpcProgress.</summary>
+    public enum NpcProgressState
+    {
+        Unencountered,
+        Encountered,
+        JoinedWithoutWeapon,
+        BattleReady
+    }
 }

@@ -864,4 +864,21 @@ namespace ZombieDefense
             public float MoveSpeed => Mathf.Max(0.01f, moveSpeed);
         }
     }
+
+    /// <summary>Entrance route side a stage barrier belongs to.</summary>
+    public enum StageBarrierRouteSide
+    {
+        Left,
+        Right,
+        Shared,
+        Both
+    }
+
+    /// <summary>Set of checks a stage prefab must pass in Validate.</summary>
+    public enum StagePrefabValidationProfile
+    {
+        Stage1,
+        Stage2,
+        MultiFloor
+    }
 }

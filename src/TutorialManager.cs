@@ -820,4 +820,12 @@ namespace ZombieDefense
                     || Keyboard.current.spaceKey.wasPressedThisFrame);
         }
     }
+
+    /// <summary>Guided tutorial steps, completed in order.</summary>
+    public enum TutorialStep
+    {
+        Move,
+        Aim,
+        Shoot
+    }
 }

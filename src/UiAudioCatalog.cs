@@ -137,4 +137,14 @@ namespace ZombieDefense
             return (settings ?? new AudioRandomizationData()).CreateCue(clip, volume);
         }
     }
+
+    /// <summary>UI sound cues the catalog maps to clips.</summary>
+    public enum UiAudioCue
+    {
+        Open,
+        Close,
+        Cursor,
+        Decide,
+        Cancel
+    }
 }
