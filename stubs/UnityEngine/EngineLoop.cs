@@ -42,15 +42,14 @@ namespace UnityEngine
             RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
-        /// <summary>Forgets every object, the scene, time and input, then runs SubsystemRegistration again.</summary>
+        /// <summary>Destroys every object, forgets the scene, time and input, then runs SubsystemRegistration again.</summary>
         public static void Reset()
         {
             foreach (GameObject go in GameObjects.ToArray())
             {
-                go.isDestroyed = true;
-                foreach (Component component in go.components)
+                if (go.transform.parent == null)
                 {
-                    component.isDestroyed = true;
+                    DestroyNow(go);
                 }
             }
 

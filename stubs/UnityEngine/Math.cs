@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x;
         public float y;
@@ -93,17 +93,7 @@ namespace UnityEngine
             return new Vector2(a.x - b.x, a.y - b.y);
         }
 
-        public static Vector2 operator -(Vector2 a)
-        {
-            return new Vector2(-a.x, -a.y);
-        }
-
         public static Vector2 operator *(Vector2 a, float d)
-        {
-            return new Vector2(a.x * d, a.y * d);
-        }
-
-        public static Vector2 operator *(float d, Vector2 a)
         {
             return new Vector2(a.x * d, a.y * d);
         }
@@ -134,14 +124,9 @@ namespace UnityEngine
             return new Vector3(v.x, v.y, 0f);
         }
 
-        public bool Equals(Vector2 other)
-        {
-            return x.Equals(other.x) && y.Equals(other.y);
-        }
-
         public override bool Equals(object obj)
         {
-            return obj is Vector2 other && Equals(other);
+            return obj is Vector2 other && x.Equals(other.x) && y.Equals(other.y);
         }
 
         public override int GetHashCode()
@@ -150,7 +135,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float x;
         public float y;
@@ -199,17 +184,7 @@ namespace UnityEngine
             return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         }
 
-        public static Vector3 operator -(Vector3 a)
-        {
-            return new Vector3(-a.x, -a.y, -a.z);
-        }
-
         public static Vector3 operator *(Vector3 a, float d)
-        {
-            return new Vector3(a.x * d, a.y * d, a.z * d);
-        }
-
-        public static Vector3 operator *(float d, Vector3 a)
         {
             return new Vector3(a.x * d, a.y * d, a.z * d);
         }
@@ -230,14 +205,9 @@ namespace UnityEngine
             return !(a == b);
         }
 
-        public bool Equals(Vector3 other)
-        {
-            return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
-        }
-
         public override bool Equals(object obj)
         {
-            return obj is Vector3 other && Equals(other);
+            return obj is Vector3 other && x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
         }
 
         public override int GetHashCode()
@@ -246,7 +216,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -334,21 +304,6 @@ namespace UnityEngine
                 point.z + rotation.w * tz + rotation.x * ty - rotation.y * tx);
         }
 
-        public bool Equals(Quaternion other)
-        {
-            return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is Quaternion other && Equals(other);
-        }
-
-        public override int GetHashCode()
-        {
-            return HashCode.Combine(x, y, z, w);
-        }
-
         private static float WrapDegrees(double radians)
         {
             float degrees = (float)(radians * (180.0 / Math.PI)) % 360f;
@@ -360,7 +315,7 @@ namespace UnityEngine
         }
     }
 
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r;
         public float g;
@@ -394,21 +349,6 @@ namespace UnityEngine
                 a.b + (b.b - a.b) * t,
                 a.a + (b.a - a.a) * t);
         }
-
-        public bool Equals(Color other)
-        {
-            return r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is Color other && Equals(other);
-        }
-
-        public override int GetHashCode()
-        {
-            return HashCode.Combine(r, g, b, a);
-        }
     }
 
     public struct Color32
@@ -424,21 +364,6 @@ namespace UnityEngine
             this.g = g;
             this.b = b;
             this.a = a;
-        }
-
-        public static implicit operator Color(Color32 c)
-        {
-            return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        }
-
-        public static implicit operator Color32(Color c)
-        {
-            return new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        }
-
-        private static byte ToByte(float channel)
-        {
-            return (byte)Math.Round(Mathf.Clamp01(channel) * 255f);
         }
     }
 
@@ -649,14 +574,9 @@ namespace UnityEngine
         /// <summary>Re-creates the generator so each test starts from the same sequence.</summary>
         internal static void ResetState()
         {
-            ResetState(DefaultSeed);
-        }
-
-        internal static void ResetState(int seed)
-        {
             lock (Gate)
             {
-                generator = new System.Random(seed);
+                generator = new System.Random(DefaultSeed);
             }
         }
 

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using Xunit;
+using ZombieDefense.Host;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZombieDefense.Tests
+{
+    /// <summary>Each test boots the game afresh through the host's player, in a data folder of its own.</summary>
+    public abstract class GameTest : IDisposable
+    {
+        protected readonly string DataFolder = Path.Combine(Path.GetTempPath(), "zd-tests-" + Guid.NewGuid().ToString("N"));
+        protected readonly List<string> Log = new List<string>();
+
+        protected GameTest()
+        {
+            Directory.CreateDirectory(DataFolder);
+            Application.logMessageReceived += Record;
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= Record;
+            EngineLoop.Reset();
+            Directory.Delete(DataFolder, true);
+        }
+
+        /// <summary>Boots and waits out the splash, so the title screen is up.</summary>
+        protected void StartAtTitle()
+        {
+            Player.Boot(DataFolder);
+            Player.Wait(4f);
+        }
+
+        protected static string ScreenText => string.Join("\n", Player.Screen());
+
+        protected static void ClickOrFail(string label)
+        {
+            Assert.True(Player.Click(label), "no clickable button " + label + " on:\n" + ScreenText);
+        }
+
+        private void Record(string message, string stackTrace, LogType type)
+        {
+            Log.Add(type + ": " + message);
+        }
+    }
+}
