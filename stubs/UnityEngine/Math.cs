@@ -238,19 +238,22 @@ namespace UnityEngine
         {
             get
             {
-                // Rotation matrix entries of R = Ry * Rx * Rz (z applied first, then x, then y).
-                float m00 = 1f - 2f * (y * y + z * z);
-                float m02 = 2f * (x * z + w * y);
-                float m10 = 2f * (x * y + w * z);
-                float m11 = 1f - 2f * (x * x + z * z);
-                float m12 = 2f * (y * z - w * x);
-                float m20 = 2f * (x * z - w * y);
-                float m22 = 1f - 2f * (x * x + y * y);
-                double sinX = Math.Clamp(-m12, -1f, 1f);
-                double ex = Math.Asin(sinX);
+                // Rotation matrix entries of R = Ry * Rx * Rz (z applied first, then x, then y),
+                // scaled so a quaternion that drifted from unit length still reads correctly.
+                double qx = x, qy = y, qz = z, qw = w;
+                double s = 2.0 / (qx * qx + qy * qy + qz * qz + qw * qw);
+                double m00 = 1.0 - s * (qy * qy + qz * qz);
+                double m02 = s * (qx * qz + qw * qy);
+                double m10 = s * (qx * qy + qw * qz);
+                double m11 = 1.0 - s * (qx * qx + qz * qz);
+                double m12 = s * (qy * qz - qw * qx);
+                double m20 = s * (qx * qz - qw * qy);
+                double m22 = 1.0 - s * (qx * qx + qy * qy);
+                double cosX = Math.Sqrt(m10 * m10 + m11 * m11);
+                double ex = Math.Atan2(-m12, cosX);
                 double ey;
                 double ez;
-                if (Math.Abs(sinX) < 0.99999)
+                if (cosX > 5e-4)
                 {
                     ey = Math.Atan2(m02, m22);
                     ez = Math.Atan2(m10, m11);
@@ -311,7 +314,8 @@ namespace UnityEngine
             {
                 degrees += 360f;
             }
-            return degrees >= 360f ? 0f : degrees;
+            // Also turns -0 into 0 and a sum rounded up to 360 into 0.
+            return degrees >= 360f || degrees == 0f ? 0f : degrees;
         }
     }
 
