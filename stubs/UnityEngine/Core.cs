@@ -19,12 +19,6 @@ namespace UnityEngine
         Include
     }
 
-    public enum FindObjectsSortMode
-    {
-        None,
-        InstanceID
-    }
-
     /// <summary>Base of every engine object; a destroyed object compares equal to null.</summary>
     public class Object
     {
@@ -35,11 +29,6 @@ namespace UnityEngine
         public string name { get; set; }
 
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID()
-        {
-            return instanceId;
-        }
 
         public override string ToString()
         {
@@ -101,7 +90,7 @@ namespace UnityEngine
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
             if (go != null)
             {
-                go.transform.root.gameObject.persistent = true;
+                go.persistent = true;
             }
         }
 
@@ -118,22 +107,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>() where T : Object
         {
             return FindObjectsByType<T>(FindObjectsInactive.Exclude);
-        }
-
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-        {
-            return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-        }
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            T[] found = FindObjectsByType<T>(findObjectsInactive);
-            if (sortMode == FindObjectsSortMode.InstanceID)
-            {
-                Array.Sort(found, (a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
-            }
-
-            return found;
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
@@ -232,11 +205,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string value)
-        {
-            return tag == value;
-        }
-
         public void SetActive(bool value)
         {
             if (activeSelfValue == value)
@@ -315,12 +283,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             return components.Where(c => !c.isDestroyed).OfType<T>().ToArray();
@@ -384,11 +346,6 @@ namespace UnityEngine
             name = go.name;
         }
 
-        public bool CompareTag(string value)
-        {
-            return owner.CompareTag(value);
-        }
-
         public T GetComponent<T>()
         {
             return owner.GetComponent<T>();
@@ -397,11 +354,6 @@ namespace UnityEngine
         public Component GetComponent(Type type)
         {
             return owner.GetComponent(type);
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            return owner.TryGetComponent(out component);
         }
 
         public T[] GetComponents<T>()
@@ -490,10 +442,6 @@ namespace UnityEngine
             EngineLoop.StopCoroutine(this, routine);
         }
 
-        public void StopAllCoroutines()
-        {
-            EngineLoop.StopAllCoroutines(this);
-        }
     }
 
     /// <summary>Data asset base; here assets are plain JSON files read by Resources.</summary>

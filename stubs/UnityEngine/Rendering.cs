@@ -25,7 +25,7 @@ namespace UnityEngine
             {
                 foreach (Camera camera in FindObjectsByType<Camera>())
                 {
-                    if (camera.enabled && camera.CompareTag("MainCamera"))
+                    if (camera.enabled && camera.tag == "MainCamera")
                     {
                         return camera;
                     }

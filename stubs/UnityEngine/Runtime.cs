@@ -77,7 +77,7 @@ namespace UnityEngine
             Application.Report(LogType.Error, message);
         }
 
-        public static void LogException(Exception exception)
+        internal static void LogException(Exception exception)
         {
             Application.Report(LogType.Exception, exception);
         }
@@ -200,47 +200,18 @@ namespace UnityEngine
             {
                 resumeTime = Time.time + seconds.Seconds;
             }
-            else if (instruction is WaitForSecondsRealtime realtime)
-            {
-                resumeTime = Time.unscaledTime + realtime.waitTime;
-            }
         }
 
+        /// <summary>WaitForSeconds counts scaled time, so a pause freezes it; a Coroutine waits for its end.</summary>
         private bool ReadyToResume()
         {
-            object instruction = waitingFor;
-            waitingFor = null;
-            switch (instruction)
+            bool waiting = (waitingFor is WaitForSeconds && Time.time < resumeTime) || (waitingFor is Coroutine other && !other.IsDone);
+            if (!waiting)
             {
-                case WaitForSeconds _:
-                    break;
-                case WaitForSecondsRealtime _:
-                    if (Time.unscaledTime < resumeTime)
-                    {
-                        waitingFor = instruction;
-                        return false;
-                    }
-
-                    return true;
-                case Coroutine other:
-                    if (!other.IsDone)
-                    {
-                        waitingFor = instruction;
-                        return false;
-                    }
-
-                    return true;
-                default:
-                    return true;
+                waitingFor = null;
             }
 
-            if (Time.time < resumeTime)
-            {
-                waitingFor = instruction;
-                return false;
-            }
-
-            return true;
+            return !waiting;
         }
     }
 
@@ -256,16 +227,6 @@ namespace UnityEngine
         }
 
         internal float Seconds { get; }
-    }
-
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        public WaitForSecondsRealtime(float time)
-        {
-            waitTime = time;
-        }
-
-        public float waitTime { get; set; }
     }
 
     public sealed class WaitForFixedUpdate : YieldInstruction
@@ -321,10 +282,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class TextAreaAttribute : Attribute
     {
-        public TextAreaAttribute()
-        {
-        }
-
         public TextAreaAttribute(int minLines, int maxLines)
         {
         }
@@ -422,10 +379,6 @@ namespace UnityEngine.SceneManagement
 
         public string name { get; }
 
-        public bool IsValid()
-        {
-            return name != null;
-        }
     }
 
     public static class SceneManager

@@ -1,12 +1,11 @@
 // Stand-in for the Unity engine (Transform, RectTransform): written from what the game calls; not
 // Unity's source. Positions, rotations and scales compose through the parent chain as in a scene graph.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     /// <summary>Position, rotation and scale of an object, and its place in the hierarchy.</summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentTransform;
@@ -17,13 +16,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value, true);
-        }
-
-        public Transform root => parentTransform == null ? this : parentTransform.root;
+        public Transform parent => parentTransform;
 
         public int childCount => children.Count;
 
@@ -79,7 +72,7 @@ namespace UnityEngine
             return parentTransform == null ? local : parentTransform.TransformPoint(local);
         }
 
-        public Vector3 InverseTransformPoint(Vector3 point)
+        private Vector3 InverseTransformPoint(Vector3 point)
         {
             Vector3 local = parentTransform == null ? point : parentTransform.InverseTransformPoint(point);
             Vector3 unrotated = Inverse(localRotation) * (local - localPosition);
@@ -159,12 +152,7 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex()
-        {
-            return parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
-        }
-
-        public void SetSiblingIndex(int index)
+        private void SetSiblingIndex(int index)
         {
             if (parentTransform != null)
             {
@@ -181,11 +169,6 @@ namespace UnityEngine
         public void SetAsLastSibling()
         {
             SetSiblingIndex(int.MaxValue);
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return new List<Transform>(children).GetEnumerator();
         }
 
         internal void TakeOver(Transform previous)
