@@ -14,6 +14,7 @@ namespace UnityEngine
     {
         private const BindingFlags MessageFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
+        private static readonly Dictionary<Type, int> OrderCache = new Dictionary<Type, int>();
         private static readonly Dictionary<(Type, string), MethodInfo> MessageCache = new Dictionary<(Type, string), MethodInfo>();
         private static readonly List<GameObject> GameObjects = new List<GameObject>();
         private static readonly HashSet<Component> Awoken = new HashSet<Component>();
@@ -393,7 +394,14 @@ namespace UnityEngine
 
         private static int ExecutionOrder(Behaviour behaviour)
         {
-            return behaviour.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            Type type = behaviour.GetType();
+            if (!OrderCache.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+                OrderCache[type] = order;
+            }
+
+            return order;
         }
 
         private static void CollectSubtree(Transform transform, List<GameObject> objects)
