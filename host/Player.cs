@@ -138,7 +138,7 @@ namespace ZombieDefense.Host
         private static string Label(Button button)
         {
             TMP_Text text = button.GetComponentInChildren<TMP_Text>();
-            return text != null ? text.text : button.gameObject.name;
+            return text != null ? text.text.Replace("\n", " / ") : button.gameObject.name;
         }
     }
 }
