@@ -1160,6 +1160,13 @@ namespace ZombieDefense
             Ending = gameObject.AddComponent<EndingManager>();
             Ending.Initialize(bgm);
             DemoEnding = gameObject.AddComponent<DemoEndingController>();
+            // The dialogue parts come before ScenarioManager, whose Awake subscribes to the
+            // DialogueManager; the text SE player gets an AudioSource of its own.
+            gameObject.AddComponent<DialogueDatabase>();
+            gameObject.AddComponent<DialogueManager>();
+            gameObject.AddComponent<Typewriter>();
+            new GameObject("DialogueAudio", typeof(AudioSource), typeof(DialogueAudioPlayer)).transform.SetParent(transform, false);
+            gameObject.AddComponent<ScenarioManager>();
         }
 
         // ConfigureCamera:
