@@ -129,7 +129,23 @@ namespace ZombieDefense
             CreateBox(HitboxKind.Attack, profile.attack, characterKind == CharacterVisualKind.Zombie ? "Enemy" : "Player", true);
             CreateBox(HitboxKind.GroundCheck, profile.groundCheck, "StageTrigger", true);
             CreateBox(HitboxKind.Interaction, profile.interaction, "Interaction", true);
+            if (characterKind == CharacterVisualKind.Zombie) CreateExplosion(profile.explosionRadius);
             SetAttackActive(false);
+            SetExplosionActive(false);
+        }
+
+        void CreateExplosion(float radius)
+        {
+            // Stands in for a prefab's explosion circle, centred on the owner; the caller leaves it
+            // disabled until a burst enables it.
+            var child = new GameObject(HitboxKind.Explosion.ToString());
+            child.transform.SetParent(transform, false);
+            HitboxLayerUtility.ApplyLayer(child, "Enemy");
+            var circle = child.AddComponent<CircleCollider2D>();
+            circle.isTrigger = true;
+            circle.radius = radius;
+            child.AddComponent<HitboxReference>().Initialize(this, HitboxKind.Explosion);
+            colliders[HitboxKind.Explosion] = circle;
         }
 
         void BindPrefabCharacter()
@@ -177,8 +193,9 @@ namespace ZombieDefense
 
         void CreateBox(HitboxKind kind, HitboxBoxData data, string layerName, bool isTrigger)
         {
-            // Disabled boxes get no child, so toggling them for that kind finds nothing to change.
-            if (data == null || !data.enabled) return;
+            // Disabled boxes get no child, so toggling them for that kind finds nothing to change;
+            // the attack box is the exception, built even when disabled so an attack can enable it.
+            if (data == null || (!data.enabled && kind != HitboxKind.Attack)) return;
             var child = new GameObject(kind.ToString());
             child.transform.SetParent(transform, false);
             child.transform.localPosition = data.offset;
