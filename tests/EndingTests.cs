@@ -78,5 +78,58 @@ namespace ZombieDefense.Tests
             Assert.Equal(GameState.Title, Game.State);
             Assert.Contains("text: セーブデータがありません。", Player.Screen());
         }
+    
+        [Fact]
+        public void ClearingDayTwentyFivePlaysTheFullEndingAndReturnsToTitleWithTheGameCleared()
+        {
+            ContinueSnapshot("{\"currentDay\":25,\"hasCompletedST08\":true,\"hasCompletedST09\":true,\"npcProgressVersion\":2}");
+            ClickOrFail("次の日を開始");
+            KillZombiesUntilBattleEnds(90f);
+            Assert.Equal(GameState.Ending, Game.State);
+            Assert.Equal(0f, Time.timeScale);
+            Assert.True(Game.Ending.IsEndingPlaying);
+
+            // Fade to black (0.5 s), the helicopter lead-in (1.25 s), then the game-clear screen.
+            Player.Wait(0.4f);
+            Assert.DoesNotContain("text: ゲームクリア", Player.Screen());
+            Player.Wait(2f);
+            Assert.Contains("text: ゲームクリア", Player.Screen());
+            Player.Wait(3f);
+            Assert.DoesNotContain("text: ゲームクリア", Player.Screen());
+
+            var seen = PlaySceneLinesWithEnter();
+            AssertInOrder(seen, Lines("ENDING エンディング", 9));
+            Player.Wait(2f);
+            Assert.Contains(Player.Screen(), l => l.Contains("<b>Created by</b>") && l.Contains("Special Thanks"));
+            Assert.Contains("Warning: BGM is unavailable: Track=Ending", Log);
+
+            // Without the ending track the credits roll for the 75 s fallback, then the thank-you.
+            Player.Wait(75f);
+            Assert.Contains("text: Thank you for playing!", Player.Screen());
+            Player.Wait(4f);
+            Assert.Equal(GameState.Title, Game.State);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.True(Game.GameCleared);
+            Assert.Contains("\"gameCleared\": true", File.ReadAllText(Path.Combine(DataFolder, "zombie_defense_demo_preparation_save.json")));
+
+            // A cleared game offers nothing to continue.
+            ClickOrFail("つづきから");
+            Assert.Equal(GameState.Title, Game.State);
+            Assert.Contains("text: セーブデータがありません。", Player.Screen());
+        }
+
+        /// <summary>The ending's dialogue is not a scenario: Enter advances it until the credits come.</summary>
+        private static System.Collections.Generic.List<string> PlaySceneLinesWithEnter()
+        {
+            var seen = new System.Collections.Generic.List<string>();
+            for (int i = 0; i < 20 && !Player.Screen().Any(l => l.Contains("Created by")); i++)
+            {
+                Player.Wait(1f);
+                seen.AddRange(Player.Screen().Where(l => l.StartsWith("text: ") && !seen.Contains(l)));
+                Player.Press("enter");
+            }
+
+            return seen;
+        }
     }
 }

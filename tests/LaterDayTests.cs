@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -33,11 +34,34 @@ namespace ZombieDefense.Tests
             }
         }
 
-        protected static void WaitUntil(System.Func<bool> done, float maxSeconds)
+        /// <summary>Presses Enter through the playing scene, a second apart, and returns the texts it showed, in order.</summary>
+        protected static List<string> PlaySceneWithEnter()
         {
-            for (float t = 0f; t < maxSeconds && !done(); t += Player.FrameSeconds)
+            var seen = new List<string>();
+            for (int i = 0; i < 40 && ScenarioManager.IsAnyScenarioPlaying; i++)
             {
-                Player.Frames(1);
+                Player.Wait(1f);
+                seen.AddRange(Player.Screen().Where(l => l.StartsWith("text: ") && !seen.Contains(l)));
+                Player.Press("enter");
+            }
+
+            Assert.False(ScenarioManager.IsAnyScenarioPlaying);
+            return seen;
+        }
+
+        protected static string[] Lines(string prefix, int count)
+        {
+            return Enumerable.Range(1, count).Select(i => "text: " + prefix + " " + i + "/" + count).ToArray();
+        }
+
+        protected void AssertInOrder(List<string> seen, params string[] texts)
+        {
+            int at = -1;
+            foreach (string text in texts)
+            {
+                int next = seen.IndexOf(text);
+                Assert.True(next > at, text + " not shown after the texts before it:\n" + string.Join("\n", seen));
+                at = next;
             }
         }
     }
@@ -50,6 +74,8 @@ namespace ZombieDefense.Tests
             ContinueSnapshot("{\"currentDay\":21,\"npcProgressVersion\":2}");
             ClickOrFail("次の日を開始");
             Assert.Equal(GameState.Battle, Game.State);
+            // Emily has no weapon yet, so ST04 waits for a later battle.
+            Assert.False(ScenarioManager.IsAnyScenarioPlaying);
             Assert.Equal(4, StageRuntime.Active.FloorCount);
             Assert.Equal(new[] { "Floor 2", "Floor 3", "Floor 4" }, Player.Objects("Floor ").Where(o => !o.Contains("Barrier")).Select(o => o.Split(" (")[0]));
 
@@ -116,6 +142,110 @@ namespace ZombieDefense.Tests
             Assert.Equal(GameState.Preparation, Game.State);
             Assert.Contains("text: Day8 準備", Player.Screen());
             Assert.Contains(Log, l => l.StartsWith("Error: Stage 2 generation aborted for Day 8: StagePrefabCatalog was not found"));
+        }
+    
+        [Fact]
+        public void ST04PlaysAtTheFirstBattleEmilyCanJoinBeforeTheZombiesCome()
+        {
+            ContinueSnapshot("{\"currentDay\":11,\"npcProgressVersion\":2,\"npcProgress\":[{\"npcId\":\"emily\",\"encountered\":true,\"weaponAcquired\":true,\"joined\":true}]}");
+            ClickOrFail("次の日を開始");
+            Assert.Equal(GameState.Battle, Game.State);
+            Assert.True(ScenarioManager.IsAnyScenarioPlaying);
+            Assert.Equal(0f, Time.timeScale);
+            Assert.Equal(0, Game.Enemies.TotalRemaining);
+
+            AssertInOrder(PlaySceneWithEnter(), Lines("ST04 エミリー参戦", 4));
+            Assert.True(Game.HasCompletedST04);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.Equal(GameState.Battle, Game.State);
+            Assert.Equal(DaySpawnTable.Get(11).Total, Game.Enemies.TotalRemaining);
+            // The stage layout has no NPC slot for her: the code skips her with its warning.
+            Assert.Contains("Warning: NPC spawn skipped: StageID=<unknown>, NpcId=emily, dedicated anchor is missing", Log);
+            Assert.Contains("\"hasCompletedST04\": true", File.ReadAllText(Path.Combine(DataFolder, "zombie_defense_demo_preparation_save.json")));
+        }
+
+        [Fact]
+        public void ClearingDayFifteenPlaysST06MovesTheBaseAndSophiaJoins()
+        {
+            ContinueSnapshot("{\"currentDay\":15,\"npcProgressVersion\":2}");
+            Assert.Equal(NpcProgressState.Unencountered, Game.GetNpcProgressState("sophia"));
+            ClickOrFail("次の日を開始");
+            KillZombiesUntilBattleEnds(60f);
+            Assert.True(ScenarioManager.IsAnyScenarioPlaying);
+            Assert.Equal(GameState.Result, Game.State);
+
+            List<string> seen = PlaySceneWithEnter();
+            // Opening at the battlefield, then the move to the new base (day 16 preparation), the meeting and the panels.
+            AssertInOrder(seen, Lines("ST06 導入", 5).Concat(new[] { "text: Day16 準備" }).Concat(Lines("ST06 出会い", 6))
+                .Concat(new[] { "text: 新しい仲間", "text: アサルトライフル" }).Concat(Lines("ST06 締め", 2)).ToArray());
+            Assert.Equal(GameState.Preparation, Game.State);
+            Assert.Equal(16, Game.CurrentDay);
+            Assert.True(Game.HasCompletedST06);
+            Assert.Equal(NpcProgressState.JoinedWithoutWeapon, Game.GetNpcProgressState("sophia"));
+            ClickOrFail("次の日を開始");
+            Assert.Equal(GameState.Battle, Game.State);
+            Assert.Equal(3, StageRuntime.Active.FloorCount);
+        }
+
+        [Fact]
+        public void ClearingDayTwentyPlaysST07MovesTheBaseDanielJoinsAndTheRepairStarts()
+        {
+            ContinueSnapshot("{\"currentDay\":20,\"npcProgressVersion\":2}");
+            Assert.Equal(NpcProgressState.Unencountered, Game.GetNpcProgressState("daniel"));
+            ClickOrFail("次の日を開始");
+            KillZombiesUntilBattleEnds(60f);
+
+            AssertInOrder(PlaySceneWithEnter(), Lines("ST07 導入", 6).Concat(new[] { "text: Day21 準備" }).Concat(Lines("ST07 出会い", 6))
+                .Concat(new[] { "text: 新しい仲間", "text: 通信設備修理" }).Concat(Lines("ST07 締め", 2)).ToArray());
+            Assert.Equal(21, Game.CurrentDay);
+            Assert.Equal(NpcProgressState.JoinedWithoutWeapon, Game.GetNpcProgressState("daniel"));
+            Assert.True(Game.HasCompletedST07);
+            Assert.True(Game.CommunicationRepairStarted);
+            Assert.False(Game.CommunicationRepairCompleted);
+            Assert.Contains("button: [次の日を開始]", Player.Screen());
+        }
+
+        [Fact]
+        public void ClearingDayTwentyFourPlaysTheST08RadioCallAndCompletesTheRepair()
+        {
+            ContinueSnapshot("{\"currentDay\":24,\"npcProgressVersion\":2}");
+            ClickOrFail("次の日を開始");
+            KillZombiesUntilBattleEnds(90f);
+            Assert.Equal(GameState.Result, Game.State);
+
+            List<string> seen = PlaySceneWithEnter();
+            AssertInOrder(seen, new[] { "text: 無線" }.Concat(Lines("ST08 通信設備修理完了の無線", 10)).ToArray());
+            Assert.True(Game.HasCompletedST08);
+            Assert.True(Game.CommunicationRepairCompleted);
+            Assert.Equal(GameState.Preparation, Game.State);
+            Assert.Contains("text: Day25 準備", Player.Screen());
+            string save = File.ReadAllText(Path.Combine(DataFolder, "zombie_defense_demo_retry_snapshot.json"));
+            Assert.Contains("\"currentDay\": 25", save);
+            Assert.Contains("\"hasCompletedST08\": true", save);
+        }
+
+        [Fact]
+        public void DayTwentyFivePlaysST09AfterTheWeaponIsMadeAndBeforeTheZombies()
+        {
+            ContinueSnapshot("{\"currentDay\":25,\"hasCompletedST08\":true,\"npcProgressVersion\":2}");
+            ClickOrFail("次の日を開始");
+            Assert.True(ScenarioManager.IsAnyScenarioPlaying);
+            Assert.NotNull(Game.Weapon);
+            Assert.Equal(0, Game.Enemies.TotalRemaining);
+
+            AssertInOrder(PlaySceneWithEnter(), Lines("ST09 最終防衛", 13));
+            Assert.True(Game.HasCompletedST09);
+            Assert.Equal(DaySpawnTable.Get(25).Total, Game.Enemies.TotalRemaining);
+        }
+
+        [Fact]
+        public void ADayTwentyFiveSaveWithoutTheRepairMarkersCountsST09AsSeen()
+        {
+            ContinueSnapshot("{\"currentDay\":25,\"npcProgressVersion\":2}");
+            Assert.True(Game.HasCompletedST09);
+            ClickOrFail("次の日を開始");
+            Assert.False(ScenarioManager.IsAnyScenarioPlaying);
+            Assert.Equal(DaySpawnTable.Get(25).Total, Game.Enemies.TotalRemaining);
         }
     }
 }
