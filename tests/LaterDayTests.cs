@@ -134,6 +134,42 @@ namespace ZombieDefense.Tests
             Assert.Contains("Error: EnemyProjectile prefab was not found at Resources/Projectiles/EnemyProjectile", Log);
         }
 
+        [Fact(Skip = "needs the Explosion collider that issue 4 adds in HitboxController.RebuildCharacter")]
+        public void ABursterExplodesAtItsBarrierAndIsGoneWithoutPayingAReward()
+        {
+            ContinueSnapshot("{\"currentDay\":16,\"npcProgressVersion\":2}");
+            ClickOrFail("次の日を開始");
+            Enemy burster = null;
+            var killed = new HashSet<Enemy>();
+            for (float t = 0f; t < 40f; t += 0.1f)
+            {
+                // Only the bursters are left to act: every other zombie is killed as it comes.
+                foreach (Enemy enemy in Game.Enemies.AliveEnemies.Where(e => e.Type != EnemyType.Burster).ToList())
+                {
+                    killed.Add(enemy);
+                    enemy.TakeDamage(100000);
+                }
+
+                if (ReferenceEquals(burster, null))
+                {
+                    burster = Game.Enemies.AliveEnemies.FirstOrDefault(e => e.Type == EnemyType.Burster);
+                }
+
+                Player.Wait(0.1f);
+                // A destroyed object compares equal to null.
+                if (!ReferenceEquals(burster, null) && burster == null)
+                {
+                    break;
+                }
+            }
+
+            Assert.False(ReferenceEquals(burster, null), "no burster came");
+            Assert.True(burster == null, "the burster did not explode");
+            int lost = Game.Barriers.AllBarriers.Sum(b => b.MaxHp - b.CurrentHp);
+            Assert.True(lost > 0 && lost % EnemyCatalog.Get(EnemyType.Burster).BarrierDamage == 0, "barrier HP lost: " + lost);
+            Assert.Equal(killed.Sum(e => e.TokenReward), Game.Enemies.KillRewardTokens);
+        }
+
         [Fact]
         public void StageTwoDaysFallBackToPreparationWithTheLoggedError()
         {
