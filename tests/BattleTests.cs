@@ -180,17 +180,6 @@ namespace ZombieDefense.Tests
             Assert.Equal(0, Game.Barriers.EntranceBarrier.CurrentHp);
         }
 
-        [Fact]
-        public void ABursterExplodesAtTheBarricadeThroughItsExplosionCircle()
-        {
-            BeginDayOneFromNewGame();
-            Barrier barricade = Game.Barriers.EntranceBarrier;
-            Enemy burster = Enemy.Create(Game.Player.transform.parent, EnemyType.Burster, new Vector2(-8f, -2.72f));
-            Assert.False(burster.GetComponent<HitboxController>().GetCollider(HitboxKind.Explosion).enabled);
-            Assert.True(WaitUntil(() => burster == null, 3f), "the burster never went off");
-            Assert.Equal(barricade.MaxHp - 50, barricade.CurrentHp);
-        }
-
         /// <summary>New game from the title to the Day 1 battle; the tutorial, when it plays, is skipped.</summary>
         private void BeginDayOneFromNewGame()
         {

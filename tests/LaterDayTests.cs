@@ -130,11 +130,13 @@ namespace ZombieDefense.Tests
             // They came in from both spawn points (x = -9.5 and 9.5) and walked up to the two entrance barriers.
             Assert.Contains(Game.Enemies.AliveEnemies, e => e.transform.position.x > -6f && e.transform.position.x < -5f);
             Assert.Contains(Game.Enemies.AliveEnemies, e => e.transform.position.x > 5f && e.transform.position.x < 6f);
+            Assert.Contains(Game.Barriers.AllBarriers, b => b.RouteSide == StageBarrierRouteSide.Left && b.CurrentHp < b.MaxHp);
+            Assert.Contains(Game.Barriers.AllBarriers, b => b.RouteSide == StageBarrierRouteSide.Right && b.CurrentHp < b.MaxHp);
             // The mutant's shot needs a prefab that is not shipped.
             Assert.Contains("Error: EnemyProjectile prefab was not found at Resources/Projectiles/EnemyProjectile", Log);
         }
 
-        [Fact(Skip = "needs the Explosion collider that issue 4 adds in HitboxController.RebuildCharacter")]
+        [Fact]
         public void ABursterExplodesAtItsBarrierAndIsGoneWithoutPayingAReward()
         {
             ContinueSnapshot("{\"currentDay\":16,\"npcProgressVersion\":2}");
