@@ -13,8 +13,6 @@ namespace ZombieDefense.Tests
         private const string PreparationSave = "zombie_defense_demo_preparation_save.json";
         private const string RetrySnapshot = "zombie_defense_demo_retry_snapshot.json";
 
-        private static GameManager Game => GameManager.Instance;
-
         [Fact]
         public void MovingAimingAndHoldingFireKillsZombiesForTokensAndReloadsByItself()
         {
@@ -232,12 +230,6 @@ namespace ZombieDefense.Tests
             Player.Frames(1);
         }
 
-        private static void Hold(string key, float seconds)
-        {
-            Player.SetKey(key, true);
-            Player.Wait(seconds);
-            Player.SetKey(key, false);
-        }
 
         private static bool WaitUntil(Func<bool> condition, float seconds)
         {

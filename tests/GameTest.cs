@@ -35,6 +35,25 @@ namespace ZombieDefense.Tests
             Player.Wait(4f);
         }
 
+        protected static GameManager Game => GameManager.Instance;
+
+        /// <summary>ゲーム開始, then 男性: a new run at Day 1.</summary>
+        protected void StartNewMaleRun()
+        {
+            StartAtTitle();
+            ClickOrFail("ゲーム開始");
+            Player.Wait(0.5f);
+            ClickOrFail("男性");
+            Player.Frames(3);
+        }
+
+        protected static void Hold(string key, float seconds)
+        {
+            Player.SetKey(key, true);
+            Player.Wait(seconds);
+            Player.SetKey(key, false);
+        }
+
         protected static string ScreenText => string.Join("\n", Player.Screen());
 
         protected static void ClickOrFail(string label)

@@ -18,8 +18,6 @@ namespace ZombieDefense.Tests
             ClickOrFail("つづきから");
         }
 
-        protected static GameManager Game => GameManager.Instance;
-
         /// <summary>Kills every zombie through its damage method until the battle ends or the time runs out.</summary>
         protected static void KillZombiesUntilBattleEnds(float maxSeconds)
         {

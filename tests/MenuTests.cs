@@ -11,8 +11,6 @@ namespace ZombieDefense.Tests
     {
         private const string DayThree = "{\"currentDay\": 3, \"tokens\": 777, \"barrierLevel\": 2}";
 
-        private static GameManager Game => GameManager.Instance;
-
         /// <summary>Continues a Day 3 save and starts its battle, with zombies walking in.</summary>
         private void StartDayThreeBattle()
         {

@@ -51,7 +51,8 @@ namespace ZombieDefense.Tests
         public void LayoutFileWrittenForTheDayMovesTheStageAndRoundTrips()
         {
             File.WriteAllText(Path.Combine(DataFolder, "stage_layout_data.json"), HandLayout);
-            StartNewGame();
+            StartNewMaleRun();
+            Player.Wait(0.5f);
             Assert.Contains("Player (-1.00, -2.70)", Player.Objects("Player"));
             Assert.Contains("Communication Equipment Runtime (5.00, -1.60)", Player.Objects("Communication"));
             Assert.Contains("Left Entrance Barrier (-3.00, -2.40)", Player.Objects("Barrier"));
@@ -69,7 +70,8 @@ namespace ZombieDefense.Tests
         public void EmptyLayoutFileFallsBackToTheDefaultStage()
         {
             File.WriteAllText(Path.Combine(DataFolder, "stage_layout_data.json"), string.Empty);
-            StartNewGame();
+            StartNewMaleRun();
+            Player.Wait(0.5f);
             Assert.Contains("Player (2.50, -2.70)", Player.Objects("Player"));
             Assert.Equal(string.Empty, File.ReadAllText(StageLayoutDatabase.FilePath));
         }
@@ -79,7 +81,8 @@ namespace ZombieDefense.Tests
         {
             File.WriteAllText(Path.Combine(DataFolder, "hitbox_settings.json"),
                 "{ \"profiles\": [ { \"id\": \"Player\", \"body\": { \"size\": { \"x\": 1.5, \"y\": 3 } } } ] }");
-            StartNewGame();
+            StartNewMaleRun();
+            Player.Wait(0.5f);
             var body = (BoxCollider2D)GameManager.Instance.Player.GetComponent<HitboxController>().GetCollider(HitboxKind.Body);
             Assert.Equal(new Vector2(1.5f, 3f), body.size);
 
@@ -91,15 +94,6 @@ namespace ZombieDefense.Tests
             Assert.Equal(saved, HitboxDatabase.ExportJson());
             Assert.True(HitboxDatabase.TryGetProfile("Player", out HitboxProfile player));
             Assert.Equal(3f, player.body.size.y);
-        }
-
-        private void StartNewGame()
-        {
-            StartAtTitle();
-            ClickOrFail("ゲーム開始");
-            Player.Wait(0.5f);
-            ClickOrFail("男性");
-            Player.Wait(0.5f);
         }
 
         /// <summary>The databases keep what they read for the whole process; a fresh start reads the files again.</summary>

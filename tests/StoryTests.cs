@@ -6,8 +6,6 @@ namespace ZombieDefense.Tests
 {
     public sealed class StoryTests : GameTest
     {
-        private static GameManager Game => GameManager.Instance;
-
         [Fact]
         public void NewGameTutorialPlaysST01ThenStartsTheDayOneBattle()
         {
@@ -115,22 +113,6 @@ namespace ZombieDefense.Tests
             ClickOrFail("次の日を開始");
             Assert.Equal(GameState.Battle, Game.State);
             Assert.Equal(2, Game.CurrentDay);
-        }
-
-        private void StartNewMaleRun()
-        {
-            StartAtTitle();
-            ClickOrFail("ゲーム開始");
-            Player.Wait(0.5f);
-            ClickOrFail("男性");
-            Player.Frames(3);
-        }
-
-        private static void Hold(string key, float seconds)
-        {
-            Player.SetKey(key, true);
-            Player.Wait(seconds);
-            Player.SetKey(key, false);
         }
     }
 }
