@@ -7,7 +7,7 @@ namespace UnityEngine
     /// <summary>No clip can be loaded here (Resources gives null), so clips only carry a name and length.</summary>
     public sealed class AudioClip : Object
     {
-        public float length { get; internal set; }
+        public float length { get; }
     }
 
     public sealed class AudioListener : Behaviour

@@ -161,10 +161,6 @@ namespace UnityEngine
         internal bool persistent;
         private bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -180,8 +176,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; internal set; }
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
@@ -298,11 +292,6 @@ namespace UnityEngine
             return GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         }
 
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -337,7 +326,6 @@ namespace UnityEngine
         public string tag
         {
             get => owner.tag;
-            set => owner.tag = value;
         }
 
         internal virtual void Attach(GameObject go)
@@ -349,11 +337,6 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             return owner.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return owner.GetComponent(type);
         }
 
         public T[] GetComponents<T>()
@@ -369,11 +352,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             return owner.GetComponentInChildren<T>(includeInactive);
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return owner.GetComponentsInChildren<T>();
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -435,11 +413,6 @@ namespace UnityEngine
             {
                 routine.Stop();
             }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            EngineLoop.StopCoroutine(this, routine);
         }
 
     }

@@ -229,14 +229,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine coroutine in Coroutines.Where(c => c.Owner == (object)owner && c.Routine == routine).ToArray())
-            {
-                coroutine.Stop();
-            }
-        }
-
         internal static void StopAllCoroutines(Behaviour owner)
         {
             foreach (Coroutine coroutine in Coroutines.Where(c => c.Owner == (object)owner).ToArray())

@@ -77,10 +77,7 @@ namespace UnityEngine.InputSystem
     {
         internal KeyControl(Key key)
         {
-            keyCode = key;
         }
-
-        public Key keyCode { get; }
     }
 
     public sealed class Vector2Control

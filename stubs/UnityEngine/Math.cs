@@ -103,17 +103,6 @@ namespace UnityEngine
             return new Vector2(a.x / d, a.y / d);
         }
 
-        /// <summary>True when the vectors differ by less than 1e-5 in length.</summary>
-        public static bool operator ==(Vector2 a, Vector2 b)
-        {
-            return (a - b).sqrMagnitude < 1e-10f;
-        }
-
-        public static bool operator !=(Vector2 a, Vector2 b)
-        {
-            return !(a == b);
-        }
-
         public static implicit operator Vector2(Vector3 v)
         {
             return new Vector2(v.x, v.y);
@@ -357,17 +346,8 @@ namespace UnityEngine
 
     public struct Color32
     {
-        public byte r;
-        public byte g;
-        public byte b;
-        public byte a;
-
         public Color32(byte r, byte g, byte b, byte a)
         {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = a;
         }
     }
 
@@ -375,14 +355,10 @@ namespace UnityEngine
     {
         public Rect(float x, float y, float width, float height)
         {
-            this.x = x;
-            this.y = y;
             this.width = width;
             this.height = height;
         }
 
-        public float x { get; set; }
-        public float y { get; set; }
         public float width { get; set; }
         public float height { get; set; }
     }
@@ -403,7 +379,6 @@ namespace UnityEngine
         public Vector3 size
         {
             get => extents * 2f;
-            set => extents = value * 0.5f;
         }
 
         public Vector3 min => center - extents;
@@ -430,11 +405,6 @@ namespace UnityEngine
         public const float Rad2Deg = (float)(180.0 / Math.PI);
 
         public static float Abs(float value)
-        {
-            return Math.Abs(value);
-        }
-
-        public static int Abs(int value)
         {
             return Math.Abs(value);
         }

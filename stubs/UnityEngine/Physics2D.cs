@@ -45,7 +45,7 @@ namespace UnityEngine
         internal bool registered;
 
         public bool isTrigger { get; set; }
-        public Vector2 offset { get; set; }
+        public Vector2 offset { get; }
 
         public Bounds bounds
         {

@@ -61,18 +61,13 @@ namespace UnityEngine
 
     public abstract class Texture : Object
     {
-        public int width { get; protected set; }
-
-        public int height { get; protected set; }
     }
 
-    /// <summary>Keeps its size only; pixels are never read back, so SetPixel and Apply keep nothing.</summary>
+    /// <summary>Pixels are never read back, so SetPixel and Apply keep nothing.</summary>
     public sealed class Texture2D : Texture
     {
         public Texture2D(int width, int height)
         {
-            this.width = width;
-            this.height = height;
         }
 
         public void SetPixel(int x, int y, Color color)
@@ -90,12 +85,6 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D texture { get; private set; }
-
-        public Rect rect { get; private set; }
-
-        public float pixelsPerUnit { get; private set; }
-
         /// <summary>Local bounds in world units, offset so that the pivot sits at the origin.</summary>
         public Bounds bounds { get; private set; }
 
@@ -106,9 +95,6 @@ namespace UnityEngine
             var center = new Vector3((0.5f - pivot.x) * size.x, (0.5f - pivot.y) * size.y, 0f);
             return new Sprite
             {
-                texture = texture,
-                rect = rect,
-                pixelsPerUnit = pixelsPerUnit,
                 bounds = new Bounds(center, size)
             };
         }
@@ -131,10 +117,7 @@ namespace UnityEngine
     {
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
-
-        public Shader shader { get; }
 
         public Color color { get; set; } = Color.white;
     }

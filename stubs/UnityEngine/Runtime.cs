@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
         Log,
         Exception
@@ -131,13 +130,10 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            Routine = routine;
             stack.Push(routine);
         }
 
         internal MonoBehaviour Owner { get; }
-
-        internal IEnumerator Routine { get; }
 
         internal bool IsDone { get; private set; }
 
@@ -168,7 +164,20 @@ namespace UnityEngine
             while (stack.Count > 0 && !IsDone)
             {
                 IEnumerator top = stack.Peek();
-                if (!top.MoveNext())
+                bool moved;
+                try
+                {
+                    moved = top.MoveNext();
+                }
+                catch (Exception exception)
+                {
+                    // As in the player: the exception is logged and only this coroutine ends.
+                    Debug.LogException(exception);
+                    IsDone = true;
+                    return;
+                }
+
+                if (!moved)
                 {
                     stack.Pop();
                     continue;
@@ -248,10 +257,7 @@ namespace UnityEngine
     {
         public HeaderAttribute(string header)
         {
-            this.header = header;
         }
-
-        public string header { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -259,10 +265,7 @@ namespace UnityEngine
     {
         public MinAttribute(float min)
         {
-            this.min = min;
         }
-
-        public float min { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -270,13 +273,7 @@ namespace UnityEngine
     {
         public RangeAttribute(float min, float max)
         {
-            this.min = min;
-            this.max = max;
         }
-
-        public float min { get; }
-
-        public float max { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -292,10 +289,7 @@ namespace UnityEngine
     {
         public ContextMenu(string itemName)
         {
-            menuItem = itemName;
         }
-
-        public string menuItem { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -345,11 +339,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute()
-            : this(RuntimeInitializeLoadType.AfterSceneLoad)
-        {
-        }
-
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType)
         {
             this.loadType = loadType;
@@ -365,8 +354,7 @@ namespace UnityEngine.SceneManagement
 
     public enum LoadSceneMode
     {
-        Single,
-        Additive
+        Single
     }
 
     /// <summary>A scene, known here by its name only.</summary>

@@ -44,8 +44,8 @@ namespace TMPro
 
     public static class TMP_Settings
     {
-        /// <summary>No TextMeshPro settings asset is shipped, so this is null unless set.</summary>
-        public static TMP_FontAsset defaultFontAsset { get; set; }
+        /// <summary>No TextMeshPro settings asset is shipped, so this is null.</summary>
+        public static TMP_FontAsset defaultFontAsset { get; }
     }
 
     public abstract class TMP_InputValidator : ScriptableObject
@@ -143,10 +143,6 @@ namespace TMPro
     }
 
     public sealed class TextMeshProUGUI : TMP_Text
-    {
-    }
-
-    public sealed class TextMeshPro : TMP_Text
     {
     }
 }

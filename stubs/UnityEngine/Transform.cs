@@ -35,13 +35,11 @@ namespace UnityEngine
         public Vector3 eulerAngles
         {
             get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value.x, value.y, value.z);
         }
 
         public Vector3 localEulerAngles
         {
             get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value.x, value.y, value.z);
         }
 
         public Vector3 lossyScale
@@ -64,8 +62,6 @@ namespace UnityEngine
             set => rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(value.y, value.x) * Mathf.Rad2Deg);
         }
 
-        public Vector3 up => rotation * Vector3.up;
-
         public Vector3 TransformPoint(Vector3 point)
         {
             Vector3 local = localPosition + localRotation * Vector3.Scale(localScale, point);
@@ -82,11 +78,6 @@ namespace UnityEngine
         public Vector3 TransformVector(Vector3 vector)
         {
             return TransformPoint(vector) - TransformPoint(Vector3.zero);
-        }
-
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
         }
 
         public void SetParent(Transform newParent, bool worldPositionStays)

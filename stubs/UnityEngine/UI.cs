@@ -56,16 +56,6 @@ namespace UnityEngine.Events
             }
         }
 
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            listeners.RemoveAll(listener => listener == call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> listener in listeners.ToArray())
@@ -167,10 +157,7 @@ namespace UnityEngine.EventSystems
     {
         public BaseEventData(EventSystem eventSystem)
         {
-            currentEventSystem = eventSystem;
         }
-
-        public EventSystem currentEventSystem { get; }
     }
 
     public sealed class PointerEventData : BaseEventData
