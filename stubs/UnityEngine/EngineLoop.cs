@@ -80,7 +80,7 @@ namespace UnityEngine
             InputSystem.InputState.BeginFrame();
             Time.Advance(unscaledDeltaTime);
 
-            foreach (Behaviour behaviour in ActiveBehaviours())
+            foreach (Behaviour behaviour in ActiveBehaviours().OrderBy(ExecutionOrder))
             {
                 if (!Started.Contains(behaviour) && behaviour.isActiveAndEnabled)
                 {
@@ -108,14 +108,6 @@ namespace UnityEngine
 
             Coroutines.RemoveAll(c => c.IsDone);
             Physics2D.UpdateTriggers();
-            foreach (Behaviour behaviour in ActiveBehaviours().OrderBy(ExecutionOrder))
-            {
-                if (Started.Contains(behaviour) && behaviour.isActiveAndEnabled)
-                {
-                    InvokeMessage(behaviour, "LateUpdate");
-                }
-            }
-
             ApplyPendingSceneLoad();
             ApplyDestroys();
         }
