@@ -10,9 +10,6 @@ namespace ZombieDefense.Tests
     /// <summary>The battle jobs (moving, aiming and firing; zombies on the barricade; losing; clearing a day) and their rules.</summary>
     public sealed class BattleTests : GameTest
     {
-        private const string PreparationSave = "zombie_defense_demo_preparation_save.json";
-        private const string RetrySnapshot = "zombie_defense_demo_retry_snapshot.json";
-
         [Fact]
         public void MovingAimingAndHoldingFireKillsZombiesForTokensAndReloadsByItself()
         {
@@ -94,7 +91,7 @@ namespace ZombieDefense.Tests
             Assert.Equal(2, Game.CurrentDay);
             Assert.Equal((100, 100, 200), (Game.LastKillRewardTokens, Game.LastDayClearRewardTokens, Game.LastRushRewardTokens));
             Assert.Equal(400, Game.Tokens);
-            foreach (string file in new[] { PreparationSave, RetrySnapshot })
+            foreach (string file in new[] { SaveFiles.Preparation, SaveFiles.Snapshot })
             {
                 SaveData saved = JsonUtility.FromJson<SaveData>(File.ReadAllText(Path.Combine(DataFolder, file)));
                 Assert.Equal((2, 400), (saved.currentDay, saved.tokens));
@@ -191,7 +188,7 @@ namespace ZombieDefense.Tests
         /// <summary>つづきから with the given day-start snapshot, which opens that day's preparation.</summary>
         private void ContinueFromSave(SaveData data)
         {
-            File.WriteAllText(Path.Combine(DataFolder, RetrySnapshot), JsonUtility.ToJson(data));
+            SaveFiles.Write(DataFolder, SaveFiles.Snapshot, JsonUtility.ToJson(data));
             StartAtTitle();
             ClickOrFail("つづきから");
             Assert.Equal(GameState.Preparation, Game.State);

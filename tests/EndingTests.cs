@@ -50,7 +50,7 @@ namespace ZombieDefense.Tests
             Assert.DoesNotContain(Player.Screen(), l => l.StartsWith(DemoMessageStart));
 
             // Only the preparation save moved on to day 6; the day-5 snapshot is what つづきから opens.
-            Assert.Contains("\"currentDay\": 6", File.ReadAllText(Path.Combine(DataFolder, "zombie_defense_demo_preparation_save.json")));
+            Assert.Contains("\"currentDay\": 6", File.ReadAllText(Path.Combine(DataFolder, SaveFiles.Preparation)));
             ClickOrFail("つづきから");
             Assert.Equal(GameState.Preparation, Game.State);
             Assert.Contains("text: Day5 準備", Player.Screen());
@@ -72,7 +72,7 @@ namespace ZombieDefense.Tests
         [Fact]
         public void ContinueWithOnlyAPreparationSavePastDayFiveStaysAtTheTitle()
         {
-            File.WriteAllText(Path.Combine(DataFolder, "zombie_defense_demo_preparation_save.json"), "{\"currentDay\":6,\"npcProgressVersion\":2}");
+            SaveFiles.Write(DataFolder, SaveFiles.Preparation, "{\"currentDay\":6,\"npcProgressVersion\":2}");
             StartAtTitle();
             ClickOrFail("つづきから");
             Assert.Equal(GameState.Title, Game.State);
@@ -110,7 +110,7 @@ namespace ZombieDefense.Tests
             Assert.Equal(GameState.Title, Game.State);
             Assert.Equal(1f, Time.timeScale);
             Assert.True(Game.GameCleared);
-            Assert.Contains("\"gameCleared\": true", File.ReadAllText(Path.Combine(DataFolder, "zombie_defense_demo_preparation_save.json")));
+            Assert.Contains("\"gameCleared\": true", File.ReadAllText(Path.Combine(DataFolder, SaveFiles.Preparation)));
 
             // A cleared game offers nothing to continue.
             ClickOrFail("つづきから");

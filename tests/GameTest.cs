@@ -9,6 +9,18 @@ using ZombieDefense.Host;
 
 namespace ZombieDefense.Tests
 {
+    /// <summary>Save files in SaveManager's format, written under the test's data folder.</summary>
+    internal static class SaveFiles
+    {
+        public const string Preparation = "zombie_defense_demo_preparation_save.json";
+        public const string Snapshot = "zombie_defense_demo_retry_snapshot.json";
+
+        public static void Write(string folder, string fileName, string json)
+        {
+            File.WriteAllText(Path.Combine(folder, fileName), json);
+        }
+    }
+
     /// <summary>Each test boots the game afresh through the host's player, in a data folder of its own.</summary>
     public abstract class GameTest : IDisposable
     {

@@ -13,7 +13,7 @@ namespace ZombieDefense.Tests
         /// <summary>Writes the snapshot (SaveManager's file and format), continues it and opens its day's preparation.</summary>
         protected void ContinueSnapshot(string json)
         {
-            File.WriteAllText(Path.Combine(DataFolder, "zombie_defense_demo_retry_snapshot.json"), json);
+            SaveFiles.Write(DataFolder, SaveFiles.Snapshot, json);
             StartAtTitle();
             ClickOrFail("つづきから");
         }
@@ -197,7 +197,7 @@ namespace ZombieDefense.Tests
             Assert.Equal(DaySpawnTable.Get(11).Total, Game.Enemies.TotalRemaining);
             // The stage layout has no NPC slot for her: the code skips her with its warning.
             Assert.Contains("Warning: NPC spawn skipped: StageID=<unknown>, NpcId=emily, dedicated anchor is missing", Log);
-            Assert.Contains("\"hasCompletedST04\": true", File.ReadAllText(Path.Combine(DataFolder, "zombie_defense_demo_preparation_save.json")));
+            Assert.Contains("\"hasCompletedST04\": true", File.ReadAllText(Path.Combine(DataFolder, SaveFiles.Preparation)));
         }
 
         [Fact]
@@ -255,7 +255,7 @@ namespace ZombieDefense.Tests
             Assert.True(Game.CommunicationRepairCompleted);
             Assert.Equal(GameState.Preparation, Game.State);
             Assert.Contains("text: Day25 準備", Player.Screen());
-            string save = File.ReadAllText(Path.Combine(DataFolder, "zombie_defense_demo_retry_snapshot.json"));
+            string save = File.ReadAllText(Path.Combine(DataFolder, SaveFiles.Snapshot));
             Assert.Contains("\"currentDay\": 25", save);
             Assert.Contains("\"hasCompletedST08\": true", save);
         }

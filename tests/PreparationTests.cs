@@ -5,18 +5,6 @@ using ZombieDefense.Host;
 
 namespace ZombieDefense.Tests
 {
-    /// <summary>Save files in SaveManager's format, written under the test's data folder.</summary>
-    internal static class SaveFiles
-    {
-        public const string Preparation = "zombie_defense_demo_preparation_save.json";
-        public const string Snapshot = "zombie_defense_demo_retry_snapshot.json";
-
-        public static void Write(string folder, string fileName, string json)
-        {
-            File.WriteAllText(Path.Combine(folder, fileName), json);
-        }
-    }
-
     public sealed class PreparationTests : GameTest
     {
         private const string EmilyJoinedMarcusMet =

@@ -82,9 +82,7 @@ namespace ZombieDefense.Tests
         [Fact]
         public void DayTwoPreparationPlaysST02WithItsPanelsAndHoldsTheNextDay()
         {
-            File.WriteAllText(
-                Path.Combine(DataFolder, "zombie_defense_demo_preparation_save.json"),
-                "{\"currentDay\": 2}");
+            SaveFiles.Write(DataFolder, SaveFiles.Preparation, "{\"currentDay\": 2}");
             StartAtTitle();
             ClickOrFail("つづきから");
             Player.Wait(1f);
