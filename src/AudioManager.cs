@@ -221,6 +221,8 @@ namespace ZombieDefense
 
             if (bus == GameAudioBus.Se)
             {
+                // Destroyed one-shot sources are pruned as new ones join, so the set stays bounded.
+                seSources.RemoveWhere(registered => registered == null);
                 seSources.Add(source);
             }
         }

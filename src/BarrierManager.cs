@@ -244,10 +244,14 @@ namespace ZombieDefense
             IReadOnlyList<StagePrefabBindings.BarrierPointBinding> bindings = GetPrefabBarrierBindings(day);
             if (bindings != null && bindings.Count > 0)
             {
+                // Sorted as CreatePrefabBarriers sorts them, so legacy HP and fallback ids follow
+                // the barriers' indices rather than the authoring order.
+                List<StagePrefabBindings.BarrierPointBinding> ordered = new List<StagePrefabBindings.BarrierPointBinding>(bindings);
+                ordered.Sort(CompareBindings);
                 BarrierStateSaveData[] prefabStates = new BarrierStateSaveData[bindings.Count];
                 for (int i = 0; i < bindings.Count; i++)
                 {
-                    StagePrefabBindings.BarrierPointBinding binding = bindings[i];
+                    StagePrefabBindings.BarrierPointBinding binding = ordered[i];
                     int hp = legacyHps != null && i < legacyHps.Length ? Mathf.Clamp(legacyHps[i], 0, maxHp) : maxHp;
                     prefabStates[i] = CreateState(binding != null ? binding.PersistentId : null, day, i, hp, maxHp);
                 }

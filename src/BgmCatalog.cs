@@ -152,9 +152,10 @@ namespace ZombieDefense
             if (audioManager != null && currentTrack != BgmTrack.None)
             {
                 // Reapplies the volume through PlayBGM, which keeps the same clip playing without
-                // a restart. Loop is forced true here, even for the ending track.
+                // a restart. The one-shot ending is reapplied only while it plays, so a finished
+                // ending is not started again with looping on.
                 AudioClip clip = catalog != null ? catalog.GetClip(currentTrack) : null;
-                if (clip != null)
+                if (clip != null && (currentTrack != BgmTrack.Ending || audioManager.IsBgmPlaying))
                 {
                     audioManager.PlayBGM(clip, bgmVolume, true);
                 }

@@ -54,6 +54,7 @@ namespace ZombieDefense
 
             ShowDialogue(false);
             ShowTutorial(false);
+            ShowBackground(false);
             ShowNextIcon(false);
             ShowSkipButton(false);
             SetFadeImmediate(0f);

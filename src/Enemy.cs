@@ -326,13 +326,17 @@ namespace ZombieDefense
             }
 
             // Die sets mutantState to Dead, so this check also catches a death during the windup.
-            // In that case the state is left as it is, not reset to Moving.
+            // In that case the state is left as it is; only an aim cut short returns to Moving.
             if (isDead ||
                 mutantState != MutantState.Aiming ||
                 GameManager.Instance == null ||
                 (GameManager.Instance.State != GameState.Battle && GameManager.Instance.State != GameState.Paused))
             {
                 visual?.CancelMutantAim();
+                if (mutantState == MutantState.Aiming)
+                {
+                    mutantState = MutantState.Moving;
+                }
                 isAttacking = false;
                 mutantRoutine = null;
                 yield break;

@@ -161,8 +161,8 @@ namespace ZombieDefense
 
             var reference = other.GetComponent<HitboxReference>();
             // Only tagged hitboxes with an owner count, and the enemy that fired never hits
-            // itself.
-            if (reference == null || reference.Owner == null || reference.Owner.GetComponent<Enemy>() == owner)
+            // itself; a shot whose enemy is gone or was never given still hits everything else.
+            if (reference == null || reference.Owner == null || (owner != null && reference.Owner.GetComponent<Enemy>() == owner))
                 return;
             // Tracked per owner, so a target with several hitboxes takes damage once per
             // projectile.

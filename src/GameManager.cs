@@ -1240,7 +1240,7 @@ namespace ZombieDefense
                 new Vector2(20f * settings.buildingDisplayScale, backgroundHeight),
                 new Color(0.08f, 0.1f, 0.12f));
                 background.transform.SetParent(backgroundParent != null ? backgroundParent : worldRoot, true);
-                HitboxLayerUtility.ApplyLayer(background, "IgnoreRaycast");
+                HitboxLayerUtility.ApplyLayer(background, HitboxLayerUtility.IgnoreRaycast);
                 RenderLayerUtility.Apply(background.GetComponent<SpriteRenderer>(), "Background", 0);
             }
             RenderLayerUtility.Apply(ground.GetComponent<SpriteRenderer>(), "Floor", 0);

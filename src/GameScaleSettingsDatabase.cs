@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using UnityEngine;
 
@@ -49,7 +50,14 @@ namespace ZombieDefense
         {
             if (File.Exists(FilePath))
             {
-                settings = JsonUtility.FromJson<GameScaleSettings>(File.ReadAllText(FilePath));
+                try
+                {
+                    settings = JsonUtility.FromJson<GameScaleSettings>(File.ReadAllText(FilePath));
+                }
+                catch (ArgumentException)
+                {
+                    settings = null;
+                }
             }
 
             if (settings == null)

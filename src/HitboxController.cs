@@ -23,8 +23,10 @@ namespace ZombieDefense
         public static HitboxController AttachCharacter(GameObject owner, CharacterVisualKind kind, EnemyType enemyType, CharacterPrefabBindings bindings = null)
         {
             // Reuses an existing controller, so attaching twice rebuilds instead of stacking
-            // components.
-            var controller = owner.GetComponent<HitboxController>() ?? owner.AddComponent<HitboxController>();
+            // components. The check uses Unity's ==, which ?? skips, so the editor's placeholder
+            // for a missing component counts as none.
+            var controller = owner.GetComponent<HitboxController>();
+            if (controller == null) controller = owner.AddComponent<HitboxController>();
             controller.isCharacter = true;
             controller.characterKind = kind;
             controller.enemyType = enemyType;
@@ -40,7 +42,8 @@ namespace ZombieDefense
 
         public static HitboxController AttachBarrier(GameObject owner, bool isFinal)
         {
-            var controller = owner.GetComponent<HitboxController>() ?? owner.AddComponent<HitboxController>();
+            var controller = owner.GetComponent<HitboxController>();
+            if (controller == null) controller = owner.AddComponent<HitboxController>();
             controller.isCharacter = false;
             controller.simpleKind = HitboxKind.Barrier;
             controller.simpleLayer = "Barrier";
@@ -51,7 +54,8 @@ namespace ZombieDefense
 
         public static HitboxController AttachEquipment(GameObject owner)
         {
-            var controller = owner.GetComponent<HitboxController>() ?? owner.AddComponent<HitboxController>();
+            var controller = owner.GetComponent<HitboxController>();
+            if (controller == null) controller = owner.AddComponent<HitboxController>();
             controller.isCharacter = false;
             controller.simpleKind = HitboxKind.Equipment;
             controller.simpleLayer = "Equipment";
@@ -176,7 +180,8 @@ namespace ZombieDefense
                 return;
             }
             HitboxLayerUtility.ApplyLayer(collider.gameObject, layerName);
-            var reference = collider.GetComponent<HitboxReference>() ?? collider.gameObject.AddComponent<HitboxReference>();
+            var reference = collider.GetComponent<HitboxReference>();
+            if (reference == null) reference = collider.gameObject.AddComponent<HitboxReference>();
             reference.Initialize(this, kind);
             colliders[kind] = collider;
         }

@@ -20,7 +20,7 @@ namespace ZombieDefense
         public const string Interaction = "Interaction";
         public const string StageTrigger = "StageTrigger";
         public const string Item = "Item";
-        public const string IgnoreRaycast = "IgnoreRaycast";
+        public const string IgnoreRaycast = "Ignore Raycast";
         public const string UI = "UI";
 
         public static readonly string[] GameLayerNames =

@@ -189,11 +189,13 @@ namespace ZombieDefense
                     this);
             }
 
-            ResolveDialogueManager();
+            // An assigned manager is subscribed here; ResolveDialogueManager subscribes one it finds,
+            // now or when a scenario starts.
             if (dialogueManager != null)
             {
                 dialogueManager.OnDialogueFinished += HandleDialogueFinished;
             }
+            ResolveDialogueManager();
             ResolveTutorialManager();
 
             // The UI starts hidden and is shown only by BeginScenario.
@@ -1930,6 +1932,11 @@ namespace ZombieDefense
             if (dialogueManager == null)
             {
                 dialogueManager = FindAnyObjectByType<DialogueManager>(FindObjectsInactive.Include);
+            }
+
+            if (dialogueManager != null)
+            {
+                dialogueManager.OnDialogueFinished += HandleDialogueFinished;
             }
         }
 

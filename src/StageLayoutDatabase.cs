@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using UnityEngine;
 
@@ -20,7 +21,14 @@ namespace ZombieDefense
             {
                 // Unparseable or empty file content leaves data null, and an empty save is used
                 // instead.
-                data = JsonUtility.FromJson<StageLayoutSaveData>(File.ReadAllText(FilePath));
+                try
+                {
+                    data = JsonUtility.FromJson<StageLayoutSaveData>(File.ReadAllText(FilePath));
+                }
+                catch (ArgumentException)
+                {
+                    data = null;
+                }
             }
 
             if (data == null)

@@ -185,7 +185,7 @@ namespace ZombieDefense
             SpriteRenderer renderer = target.AddComponent<SpriteRenderer>();
             renderer.sprite = sprite;
             RenderLayerUtility.Apply(renderer, sortingLayer, sortingOrder);
-            HitboxLayerUtility.ApplyLayer(target, "IgnoreRaycast");
+            HitboxLayerUtility.ApplyLayer(target, HitboxLayerUtility.IgnoreRaycast);
 
             // Uniform scale fits the sprite inside maximumSize while keeping its aspect. A 10×5
             // sprite in a 20×15 box scales by 2. Zero-size sprites keep scale 1.

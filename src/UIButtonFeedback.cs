@@ -12,6 +12,7 @@ namespace ZombieDefense
     {
         private Button button;
         private Vector3 baseScale = Vector3.one;
+        private bool isPointerOver;
 
         private void Awake()
         {
@@ -27,6 +28,7 @@ namespace ZombieDefense
 
         public void OnPointerEnter(PointerEventData eventData)
         {
+            isPointerOver = true;
             if (CanAnimate())
             {
                 transform.localScale = baseScale * 1.05f;
@@ -37,6 +39,7 @@ namespace ZombieDefense
         {
             // Exit resets without checking CanAnimate, so a button disabled mid-hover never stays
             // enlarged.
+            isPointerOver = false;
             transform.localScale = baseScale;
         }
 
@@ -52,7 +55,8 @@ namespace ZombieDefense
         {
             if (CanAnimate())
             {
-                transform.localScale = baseScale * 1.05f;
+                // A release after the pointer left goes back to the base scale, not the hover one.
+                transform.localScale = isPointerOver ? baseScale * 1.05f : baseScale;
             }
         }
 

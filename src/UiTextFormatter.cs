@@ -113,7 +113,7 @@ namespace ZombieDefense
 
         public static string FormatDayClearReward(int day, int reward)
         {
-            return $"{FormatDay(day)} 日クリア報酬：{FormatTokenGain(reward)}";
+            return $"{FormatDay(day)}クリア報酬：{FormatTokenGain(reward)}";
         }
 
         public static string FormatLockedSpecialUpgrade()

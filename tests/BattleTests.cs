@@ -15,6 +15,9 @@ namespace ZombieDefense.Tests
         {
             BeginDayOneFromNewGame();
             Assert.Contains("text: 日数：1日目 / HP：50/50 / トークン：0", Player.Screen());
+            // The stage background lies on the built-in Ignore Raycast layer, outside the hitbox layers.
+            SpriteRenderer background = UnityEngine.Object.FindObjectsByType<SpriteRenderer>().Single(r => r.name == "Background" && r.transform.parent.name == "FarBackground");
+            Assert.Equal(LayerMask.NameToLayer("Ignore Raycast"), background.gameObject.layer);
 
             float startX = Game.Player.transform.position.x;
             Hold("a", 0.5f);
@@ -173,6 +176,19 @@ namespace ZombieDefense.Tests
             Hold("d", 2f);
             Assert.True(WaitUntil(() => Game.CommunicationTarget.CurrentHp < CommunicationEquipment.DefaultMaximumHp, 20f));
             Assert.Equal(0, Game.Barriers.EntranceBarrier.CurrentHp);
+        }
+
+        [Fact]
+        public void AnEnemyShotWithNoShooterLeftStillDamagesTheBarricade()
+        {
+            BeginDayOneFromNewGame();
+            Barrier barricade = Game.Barriers.EntranceBarrier;
+            var shot = new GameObject("EnemyProjectile");
+            shot.transform.position = barricade.GetComponent<HitboxController>().GetCollider(HitboxKind.Barrier).bounds.center + new Vector3(2f, 0f, 0f);
+            shot.AddComponent<CircleCollider2D>().radius = 0.16f;
+            shot.AddComponent<EnemyProjectile>().Launch(Vector2.left, EnemyCatalog.Get(EnemyType.Mutant), null);
+            Player.Wait(1f);
+            Assert.True(barricade.CurrentHp < barricade.MaxHp);
         }
 
         /// <summary>New game from the title to the Day 1 battle; the tutorial, when it plays, is skipped.</summary>

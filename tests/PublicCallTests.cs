@@ -66,14 +66,17 @@ namespace ZombieDefense.Tests
             Assert.Equal(-1f, StageLayoutDatabase.GetOrCreateForDay(1).playerSpawn.position.x);
         }
 
-        [Fact]
-        public void EmptyLayoutFileFallsBackToTheDefaultStage()
+        [Theory]
+        [InlineData("")]
+        [InlineData("{ \"stages\": [ {")]
+        public void EmptyOrTruncatedLayoutAndScaleFilesFallBackToTheDefaults(string content)
         {
-            File.WriteAllText(Path.Combine(DataFolder, "stage_layout_data.json"), string.Empty);
+            File.WriteAllText(Path.Combine(DataFolder, "stage_layout_data.json"), content);
+            File.WriteAllText(Path.Combine(DataFolder, "game_scale_settings.json"), content);
             StartNewMaleRun();
             Player.Wait(0.5f);
             Assert.Contains("Player (2.50, -2.70)", Player.Objects("Player"));
-            Assert.Equal(string.Empty, File.ReadAllText(StageLayoutDatabase.FilePath));
+            Assert.Equal(content, File.ReadAllText(StageLayoutDatabase.FilePath));
         }
 
         [Fact]
@@ -99,9 +102,9 @@ namespace ZombieDefense.Tests
         /// <summary>The databases keep what they read for the whole process; a fresh start reads the files again.</summary>
         private static void ForgetLoadedDatabases()
         {
-            foreach (Type type in new[] { typeof(StageLayoutDatabase), typeof(HitboxDatabase) })
+            foreach ((Type type, string field) in new[] { (typeof(StageLayoutDatabase), "data"), (typeof(HitboxDatabase), "data"), (typeof(GameScaleSettingsDatabase), "settings") })
             {
-                type.GetField("data", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+                type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             }
         }
     }
