@@ -221,9 +221,12 @@ namespace ZombieDefense
 
             if (bus == GameAudioBus.Se)
             {
-                // Destroyed one-shot sources are pruned as new ones join, so the set stays bounded.
-                seSources.RemoveWhere(registered => registered == null);
-                seSources.Add(source);
+                // Destroyed one-shot sources are pruned only when a new source joins, so the set
+                // stays bounded without a sweep each time a known source plays again.
+                if (seSources.Add(source))
+                {
+                    seSources.RemoveWhere(registered => registered == null);
+                }
             }
         }
 
