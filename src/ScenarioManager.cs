@@ -23,22 +23,22 @@ namespace ZombieDefense
         private const string DayTwoScenarioId = "ST02";
 
         private const int DayTwoLineCount = 7;
-        private const string DayThreeScenarioId = "ST03";
-        private const int DayThreeOpeningLineCount = 3;
-        private const int DayThreeMeetingStartIndex = 3;
-        private const int DayThreeMeetingLineCount = 6;
-        private const int DayThreeNpcLineStartIndex = 9;
-        private const int DayThreeNpcLineCount = 4;
-        private const float DayThreeFadeDuration = 0.35f;
-        private const string DayFourScenarioId = "ST04";
-        private const int DayFourLineCount = 4;
-        private const string DayFiveScenarioId = "ST05";
-        private const int DayFiveOpeningLineCount = 5;
-        private const int DayFiveMeetingStartIndex = 5;
-        private const int DayFiveMeetingLineCount = 6;
-        private const int DayFiveClosingStartIndex = 11;
-        private const int DayFiveClosingLineCount = 2;
-        private const float DayFiveFadeDuration = 0.35f;
+        private const string ST03ScenarioId = "ST03";
+        private const int ST03OpeningLineCount = 3;
+        private const int ST03MeetingStartIndex = 3;
+        private const int ST03MeetingLineCount = 6;
+        private const int ST03NpcLineStartIndex = 9;
+        private const int ST03NpcLineCount = 4;
+        private const float ST03FadeDuration = 0.35f;
+        private const string ST04ScenarioId = "ST04";
+        private const int ST04LineCount = 4;
+        private const string ST05ScenarioId = "ST05";
+        private const int ST05OpeningLineCount = 5;
+        private const int ST05MeetingStartIndex = 5;
+        private const int ST05MeetingLineCount = 6;
+        private const int ST05ClosingStartIndex = 11;
+        private const int ST05ClosingLineCount = 2;
+        private const float ST05FadeDuration = 0.35f;
         private const string ST06ScenarioId = "ST06";
         private const int ST06OpeningLineCount = 5;
         private const int ST06MeetingStartIndex = 5;
@@ -87,23 +87,23 @@ namespace ZombieDefense
         private int dayTwoDialogueIndex;
         private Action dayTwoFinished;
         private bool suppressDialogueFinished;
-        private DialogueSequenceData dayThreeSequence;
-        private ST03State dayThreeState;
-        private Action dayThreeBaseMove;
-        private Action dayThreeUnlockEmily;
-        private Action dayThreeFinished;
-        private bool dayThreeBaseMoved;
-        private bool dayThreeEmilyUnlocked;
-        private DialogueSequenceData dayFourSequence;
-        private ST04State dayFourState;
-        private Action dayFourFinished;
-        private DialogueSequenceData dayFiveSequence;
-        private ST05State dayFiveState;
-        private Action dayFiveBaseMove;
-        private Action dayFiveUnlockMarcus;
-        private Action dayFiveFinished;
-        private bool dayFiveBaseMoved;
-        private bool dayFiveMarcusUnlocked;
+        private DialogueSequenceData st03Sequence;
+        private ST03State st03State;
+        private Action st03BaseMove;
+        private Action st03UnlockEmily;
+        private Action st03Finished;
+        private bool st03BaseMoved;
+        private bool st03EmilyUnlocked;
+        private DialogueSequenceData st04Sequence;
+        private ST04State st04State;
+        private Action st04Finished;
+        private DialogueSequenceData st05Sequence;
+        private ST05State st05State;
+        private Action st05BaseMove;
+        private Action st05UnlockMarcus;
+        private Action st05Finished;
+        private bool st05BaseMoved;
+        private bool st05MarcusUnlocked;
         private DialogueSequenceData st06Sequence;
         private ST06State st06State;
         private Action st06BaseMove;
@@ -131,9 +131,9 @@ namespace ZombieDefense
         private bool missingTutorialManagerWarningReported;
         private bool invalidDayOneSequenceWarningReported;
         private bool invalidDayTwoSequenceWarningReported;
-        private bool invalidDayThreeSequenceWarningReported;
-        private bool invalidDayFourSequenceWarningReported;
-        private bool invalidDayFiveSequenceWarningReported;
+        private bool invalidST03SequenceWarningReported;
+        private bool invalidST04SequenceWarningReported;
+        private bool invalidST05SequenceWarningReported;
         private bool invalidST06SequenceWarningReported;
         private bool invalidST07SequenceWarningReported;
         private bool invalidST08SequenceWarningReported;
@@ -394,11 +394,11 @@ namespace ZombieDefense
             ResolveDialogueDatabase();
             ResolveTutorialManager();
             DialogueSequenceData sequence = dialogueDatabase != null
-                ? dialogueDatabase.GetSequence(DayThreeScenarioId)
+                ? dialogueDatabase.GetSequence(ST03ScenarioId)
                 : null;
             // 9 + 4 = 13 lines; the opening uses 0 to 2, the meeting 3 to 8 and the NPC lines 9 to
             // 12.
-            const int requiredLineCount = DayThreeNpcLineStartIndex + DayThreeNpcLineCount;
+            const int requiredLineCount = ST03NpcLineStartIndex + ST03NpcLineCount;
 
             if (dialogueManager == null
                 || tutorialManager == null
@@ -406,9 +406,9 @@ namespace ZombieDefense
                 || sequence.LineCount < requiredLineCount)
             {
                 ReportMissingDialogueManager();
-                if (!invalidDayThreeSequenceWarningReported)
+                if (!invalidST03SequenceWarningReported)
                 {
-                    invalidDayThreeSequenceWarningReported = true;
+                    invalidST03SequenceWarningReported = true;
                     Debug.LogWarning(
                         "ST03 could not start because its thirteen-line DialogueSequenceData or TutorialManager is missing.",
                         this);
@@ -418,18 +418,18 @@ namespace ZombieDefense
 
             BeginScenario(null, false);
             activeFlow = ScenarioFlow.DayThreeEmily;
-            dayThreeSequence = sequence;
-            dayThreeState = ST03State.OpeningDialogue;
-            dayThreeBaseMove = onBaseMove;
-            dayThreeUnlockEmily = onEmilyUnlocked;
-            dayThreeFinished = onScenarioFinished;
-            dayThreeBaseMoved = false;
-            dayThreeEmilyUnlocked = false;
+            st03Sequence = sequence;
+            st03State = ST03State.OpeningDialogue;
+            st03BaseMove = onBaseMove;
+            st03UnlockEmily = onEmilyUnlocked;
+            st03Finished = onScenarioFinished;
+            st03BaseMoved = false;
+            st03EmilyUnlocked = false;
             dialogueUi?.ShowBackground(true);
             dialogueManager.StartDialogue(
-                dayThreeSequence,
+                st03Sequence,
                 0,
-                DayThreeOpeningLineCount);
+                ST03OpeningLineCount);
             return true;
         }
 
@@ -444,18 +444,18 @@ namespace ZombieDefense
             ResolveDialogueDatabase();
             ResolveTutorialManager();
             DialogueSequenceData sequence = dialogueDatabase != null
-                ? dialogueDatabase.GetSequence(DayFourScenarioId)
+                ? dialogueDatabase.GetSequence(ST04ScenarioId)
                 : null;
 
             if (dialogueManager == null
                 || tutorialManager == null
                 || sequence == null
-                || sequence.LineCount < DayFourLineCount)
+                || sequence.LineCount < ST04LineCount)
             {
                 ReportMissingDialogueManager();
-                if (!invalidDayFourSequenceWarningReported)
+                if (!invalidST04SequenceWarningReported)
                 {
-                    invalidDayFourSequenceWarningReported = true;
+                    invalidST04SequenceWarningReported = true;
                     Debug.LogWarning(
                         "ST04 could not start because its four-line DialogueSequenceData or TutorialManager is missing.",
                         this);
@@ -465,11 +465,11 @@ namespace ZombieDefense
 
             BeginScenario(null, false);
             activeFlow = ScenarioFlow.DaySixNpc;
-            dayFourSequence = sequence;
-            dayFourState = ST04State.Dialogue;
-            dayFourFinished = onScenarioFinished;
+            st04Sequence = sequence;
+            st04State = ST04State.Dialogue;
+            st04Finished = onScenarioFinished;
             dialogueUi?.ShowBackground(true);
-            dialogueManager.StartDialogue(dayFourSequence, 0, DayFourLineCount);
+            dialogueManager.StartDialogue(st04Sequence, 0, ST04LineCount);
             return true;
         }
 
@@ -487,10 +487,10 @@ namespace ZombieDefense
             ResolveDialogueDatabase();
             ResolveTutorialManager();
             DialogueSequenceData sequence = dialogueDatabase != null
-                ? dialogueDatabase.GetSequence(DayFiveScenarioId)
+                ? dialogueDatabase.GetSequence(ST05ScenarioId)
                 : null;
             // 11 + 2 = 13 lines; opening 0 to 4, meeting 5 to 10, closing 11 and 12.
-            const int requiredLineCount = DayFiveClosingStartIndex + DayFiveClosingLineCount;
+            const int requiredLineCount = ST05ClosingStartIndex + ST05ClosingLineCount;
 
             if (dialogueManager == null
                 || tutorialManager == null
@@ -498,9 +498,9 @@ namespace ZombieDefense
                 || sequence.LineCount < requiredLineCount)
             {
                 ReportMissingDialogueManager();
-                if (!invalidDayFiveSequenceWarningReported)
+                if (!invalidST05SequenceWarningReported)
                 {
-                    invalidDayFiveSequenceWarningReported = true;
+                    invalidST05SequenceWarningReported = true;
                     Debug.LogWarning(
                         "ST05 could not start because its thirteen-line DialogueSequenceData or TutorialManager is missing.",
                         this);
@@ -510,18 +510,18 @@ namespace ZombieDefense
 
             BeginScenario(null, false);
             activeFlow = ScenarioFlow.DayTenMarcus;
-            dayFiveSequence = sequence;
-            dayFiveState = ST05State.OpeningDialogue;
-            dayFiveBaseMove = onBaseMove;
-            dayFiveUnlockMarcus = onMarcusUnlocked;
-            dayFiveFinished = onScenarioFinished;
-            dayFiveBaseMoved = false;
-            dayFiveMarcusUnlocked = false;
+            st05Sequence = sequence;
+            st05State = ST05State.OpeningDialogue;
+            st05BaseMove = onBaseMove;
+            st05UnlockMarcus = onMarcusUnlocked;
+            st05Finished = onScenarioFinished;
+            st05BaseMoved = false;
+            st05MarcusUnlocked = false;
             dialogueUi?.ShowBackground(true);
             dialogueManager.StartDialogue(
-                dayFiveSequence,
+                st05Sequence,
                 0,
-                DayFiveOpeningLineCount);
+                ST05OpeningLineCount);
             return true;
         }
 
@@ -773,9 +773,9 @@ namespace ZombieDefense
             activeFlow = ScenarioFlow.None;
             ClearDayOneRuntime(false);
             ClearDayTwoRuntime();
-            ClearDayThreeRuntime();
-            ClearDayFourRuntime();
-            ClearDayFiveRuntime();
+            ClearST03Runtime();
+            ClearST04Runtime();
+            ClearST05Runtime();
             ClearST06Runtime();
             ClearST07Runtime();
             ClearST08Runtime();
@@ -795,9 +795,9 @@ namespace ZombieDefense
             activeFlow = ScenarioFlow.None;
             ClearDayOneRuntime(false);
             ClearDayTwoRuntime();
-            ClearDayThreeRuntime();
-            ClearDayFourRuntime();
-            ClearDayFiveRuntime();
+            ClearST03Runtime();
+            ClearST04Runtime();
+            ClearST05Runtime();
             ClearST06Runtime();
             ClearST07Runtime();
             ClearST08Runtime();
@@ -1124,119 +1124,119 @@ namespace ZombieDefense
             dayTwoFinished = null;
         }
 
-        private void BeginDayThreeBaseMove()
+        private void BeginST03BaseMove()
         {
-            dayThreeState = ST03State.MovingBase;
+            st03State = ST03State.MovingBase;
             dialogueUi?.ShowDialogue(false);
             dialogueUi?.ShowTutorial(false);
             dialogueUi?.ShowSkipButton(true);
             // Without a dialogue UI this fade never completes, so ST03 stays in MovingBase until
             // skipped; later scenes call the handler directly in that case.
-            dialogueUi?.FadeTo(1f, DayThreeFadeDuration, HandleDayThreeFadeOutCompleted);
+            dialogueUi?.FadeTo(1f, ST03FadeDuration, HandleST03FadeOutCompleted);
         }
 
         /// <summary>
         /// The flow and state checks drop a fade callback that arrives after a skip, which would
         /// otherwise move the base again or restart dialogue.
         /// </summary>
-        private void HandleDayThreeFadeOutCompleted()
+        private void HandleST03FadeOutCompleted()
         {
             if (activeFlow != ScenarioFlow.DayThreeEmily
-                || dayThreeState != ST03State.MovingBase)
+                || st03State != ST03State.MovingBase)
             {
                 return;
             }
 
-            PerformDayThreeBaseMove();
-            dialogueUi?.FadeTo(0f, DayThreeFadeDuration, ResumeDayThreeAfterBaseMove);
+            PerformST03BaseMove();
+            dialogueUi?.FadeTo(0f, ST03FadeDuration, ResumeST03AfterBaseMove);
         }
 
-        private void ResumeDayThreeAfterBaseMove()
+        private void ResumeST03AfterBaseMove()
         {
             if (activeFlow != ScenarioFlow.DayThreeEmily
-                || dayThreeState != ST03State.MovingBase)
+                || st03State != ST03State.MovingBase)
             {
                 return;
             }
 
-            dayThreeState = ST03State.MeetingDialogue;
+            st03State = ST03State.MeetingDialogue;
             dialogueUi?.ShowBackground(true);
             dialogueManager.StartDialogue(
-                dayThreeSequence,
-                DayThreeMeetingStartIndex,
-                DayThreeMeetingLineCount);
+                st03Sequence,
+                ST03MeetingStartIndex,
+                ST03MeetingLineCount);
         }
 
         /// <summary>
         /// Emily is unlocked before her lines play, so the unlock stands even if the NPC dialogue
         /// is skipped.
         /// </summary>
-        private void BeginDayThreeNpcDialogue()
+        private void BeginST03NpcDialogue()
         {
-            UnlockDayThreeEmily();
-            dayThreeState = ST03State.NpcDialogue;
+            UnlockST03Emily();
+            st03State = ST03State.NpcDialogue;
             dialogueManager.StartDialogue(
-                dayThreeSequence,
-                DayThreeNpcLineStartIndex,
-                DayThreeNpcLineCount);
+                st03Sequence,
+                ST03NpcLineStartIndex,
+                ST03NpcLineCount);
         }
 
         /// <summary>
         /// The four panels are chained through their close callbacks; the last one completes the
         /// scene.
         /// </summary>
-        private void BeginDayThreeInformation()
+        private void BeginST03Information()
         {
-            dayThreeState = ST03State.BaseInformation;
+            st03State = ST03State.BaseInformation;
             tutorialManager.ShowInformation(
                 "拠点移動",
                 "防衛拠点は5日ごとに移動します。\n新しい拠点では、建物の階数や防衛地点が変化します。",
-                ShowDayThreeSurvivorInformation);
+                ShowST03SurvivorInformation);
             dialogueUi?.ShowSkipButton(true);
         }
 
-        private void ShowDayThreeSurvivorInformation()
+        private void ShowST03SurvivorInformation()
         {
             if (activeFlow != ScenarioFlow.DayThreeEmily)
             {
                 return;
             }
 
-            dayThreeState = ST03State.SurvivorInformation;
+            st03State = ST03State.SurvivorInformation;
             tutorialManager.ShowInformation(
                 "生存者",
                 "救助した生存者は拠点の仲間になります。\nNPC専用武器を500トークンで購入すると、防衛要員として戦闘へ参加します。",
-                ShowDayThreeEmilyInformation);
+                ShowST03EmilyInformation);
             dialogueUi?.ShowSkipButton(true);
         }
 
-        private void ShowDayThreeEmilyInformation()
+        private void ShowST03EmilyInformation()
         {
             if (activeFlow != ScenarioFlow.DayThreeEmily)
             {
                 return;
             }
 
-            dayThreeState = ST03State.EmilyInformation;
+            st03State = ST03State.EmilyInformation;
             tutorialManager.ShowInformation(
                 "エミリー",
                 "エミリーが仲間になりました。\nNPC専用スナイパーライフルを500トークンで購入すると戦闘へ参加します。",
-                ShowDayThreePlacementInformation);
+                ShowST03PlacementInformation);
             dialogueUi?.ShowSkipButton(true);
         }
 
-        private void ShowDayThreePlacementInformation()
+        private void ShowST03PlacementInformation()
         {
             if (activeFlow != ScenarioFlow.DayThreeEmily)
             {
                 return;
             }
 
-            dayThreeState = ST03State.PlacementInformation;
+            st03State = ST03State.PlacementInformation;
             tutorialManager.ShowInformation(
                 "NPC配置",
                 "加入済みで500トークンのNPC専用武器を支給した生存者は、戦闘開始時に専用の配置地点へ自動配置されます。\n配置先がない拠点では、その生存者は出撃しません。",
-                CompleteDayThreeScenario);
+                CompleteST03Scenario);
             dialogueUi?.ShowSkipButton(true);
         }
 
@@ -1244,29 +1244,29 @@ namespace ZombieDefense
         /// Guards the base move so it runs once per scene run, whether from the fade or from
         /// completion.
         /// </summary>
-        private void PerformDayThreeBaseMove()
+        private void PerformST03BaseMove()
         {
-            if (dayThreeBaseMoved)
+            if (st03BaseMoved)
             {
                 return;
             }
 
-            dayThreeBaseMoved = true;
-            dayThreeBaseMove?.Invoke();
+            st03BaseMoved = true;
+            st03BaseMove?.Invoke();
         }
 
-        private void UnlockDayThreeEmily()
+        private void UnlockST03Emily()
         {
-            if (dayThreeEmilyUnlocked)
+            if (st03EmilyUnlocked)
             {
                 return;
             }
 
-            dayThreeEmilyUnlocked = true;
-            dayThreeUnlockEmily?.Invoke();
+            st03EmilyUnlocked = true;
+            st03UnlockEmily?.Invoke();
         }
 
-        private void CompleteDayThreeScenario()
+        private void CompleteST03Scenario()
         {
             if (activeFlow != ScenarioFlow.DayThreeEmily)
             {
@@ -1275,14 +1275,14 @@ namespace ZombieDefense
 
             // Skipping ST03 still performs the base move and the Emily unlock, guarded by their
             // flags so each callback runs at most once whether the scene is played out or skipped.
-            PerformDayThreeBaseMove();
-            UnlockDayThreeEmily();
-            dayThreeState = ST03State.Completed;
+            PerformST03BaseMove();
+            UnlockST03Emily();
+            st03State = ST03State.Completed;
             // Same order as ST01: capture the callback, clear, restore, then invoke, so a chained
             // scene is not refused by CanStartScenario.
-            Action callback = dayThreeFinished;
+            Action callback = st03Finished;
             activeFlow = ScenarioFlow.None;
-            ClearDayThreeRuntime();
+            ClearST03Runtime();
             RestoreScenarioState(true);
             callback?.Invoke();
         }
@@ -1290,64 +1290,64 @@ namespace ZombieDefense
         /// <summary>
         /// Cancels a fade in progress so its callbacks cannot fire into the next scene.
         /// </summary>
-        private void ClearDayThreeRuntime()
+        private void ClearST03Runtime()
         {
             dialogueUi?.CancelFade();
             tutorialManager?.StopTutorial();
-            dayThreeSequence = null;
-            dayThreeState = ST03State.None;
-            dayThreeBaseMove = null;
-            dayThreeUnlockEmily = null;
-            dayThreeFinished = null;
-            dayThreeBaseMoved = false;
-            dayThreeEmilyUnlocked = false;
+            st03Sequence = null;
+            st03State = ST03State.None;
+            st03BaseMove = null;
+            st03UnlockEmily = null;
+            st03Finished = null;
+            st03BaseMoved = false;
+            st03EmilyUnlocked = false;
         }
 
         /// <summary>
         /// Runs only once after the single ST04 dialogue; later dialogue ends are ignored.
         /// </summary>
-        private void BeginDayFourInformation()
+        private void BeginST04Information()
         {
             if (activeFlow != ScenarioFlow.DaySixNpc
-                || dayFourState != ST04State.Dialogue)
+                || st04State != ST04State.Dialogue)
             {
                 return;
             }
 
-            dayFourState = ST04State.Information;
+            st04State = ST04State.Information;
             tutorialManager.ShowInformation(
                 "NPC",
                 "NPC専用武器を500トークンで購入したNPCは、自動で敵を攻撃します。\n\n移動指示がない限り、配置地点で戦います。\nエミリーには数字キーの1で移動指示を出せます。\n\n生存している限り戦闘へ参加します。",
-                CompleteDayFourScenario);
+                CompleteST04Scenario);
             dialogueUi?.ShowSkipButton(true);
         }
 
-        private void CompleteDayFourScenario()
+        private void CompleteST04Scenario()
         {
             if (activeFlow != ScenarioFlow.DaySixNpc)
             {
                 return;
             }
 
-            dayFourState = ST04State.Completed;
-            Action callback = dayFourFinished;
+            st04State = ST04State.Completed;
+            Action callback = st04Finished;
             activeFlow = ScenarioFlow.None;
-            ClearDayFourRuntime();
+            ClearST04Runtime();
             RestoreScenarioState(true);
             callback?.Invoke();
         }
 
-        private void ClearDayFourRuntime()
+        private void ClearST04Runtime()
         {
             tutorialManager?.StopTutorial();
-            dayFourSequence = null;
-            dayFourState = ST04State.None;
-            dayFourFinished = null;
+            st04Sequence = null;
+            st04State = ST04State.None;
+            st04Finished = null;
         }
 
-        private void BeginDayFiveBaseMove()
+        private void BeginST05BaseMove()
         {
-            dayFiveState = ST05State.MovingBase;
+            st05State = ST05State.MovingBase;
             dialogueUi?.ShowDialogue(false);
             dialogueUi?.ShowTutorial(false);
             dialogueUi?.ShowSkipButton(true);
@@ -1355,117 +1355,117 @@ namespace ZombieDefense
             // follow at once.
             if (dialogueUi != null)
             {
-                dialogueUi.FadeTo(1f, DayFiveFadeDuration, HandleDayFiveFadeOutCompleted);
+                dialogueUi.FadeTo(1f, ST05FadeDuration, HandleST05FadeOutCompleted);
             }
             else
             {
-                HandleDayFiveFadeOutCompleted();
+                HandleST05FadeOutCompleted();
             }
         }
 
-        private void HandleDayFiveFadeOutCompleted()
+        private void HandleST05FadeOutCompleted()
         {
             if (activeFlow != ScenarioFlow.DayTenMarcus
-                || dayFiveState != ST05State.MovingBase)
+                || st05State != ST05State.MovingBase)
             {
                 return;
             }
 
-            PerformDayFiveBaseMove();
+            PerformST05BaseMove();
             if (dialogueUi != null)
             {
-                dialogueUi.FadeTo(0f, DayFiveFadeDuration, ResumeDayFiveAfterBaseMove);
+                dialogueUi.FadeTo(0f, ST05FadeDuration, ResumeST05AfterBaseMove);
             }
             else
             {
-                ResumeDayFiveAfterBaseMove();
+                ResumeST05AfterBaseMove();
             }
         }
 
-        private void ResumeDayFiveAfterBaseMove()
+        private void ResumeST05AfterBaseMove()
         {
             if (activeFlow != ScenarioFlow.DayTenMarcus
-                || dayFiveState != ST05State.MovingBase)
+                || st05State != ST05State.MovingBase)
             {
                 return;
             }
 
-            dayFiveState = ST05State.MeetingDialogue;
+            st05State = ST05State.MeetingDialogue;
             dialogueUi?.ShowBackground(true);
             dialogueManager.StartDialogue(
-                dayFiveSequence,
-                DayFiveMeetingStartIndex,
-                DayFiveMeetingLineCount);
+                st05Sequence,
+                ST05MeetingStartIndex,
+                ST05MeetingLineCount);
         }
 
         /// <summary>
         /// Marcus is unlocked when his panel opens, before the closing dialogue.
         /// </summary>
-        private void BeginDayFiveInformation()
+        private void BeginST05Information()
         {
-            UnlockDayFiveMarcus();
-            dayFiveState = ST05State.CompanionInformation;
+            UnlockST05Marcus();
+            st05State = ST05State.CompanionInformation;
             tutorialManager.ShowInformation(
                 "新しい仲間",
                 "マーカスが仲間になりました。\n\nNPC専用ショットガンを500トークンで購入すると\n戦闘へ参加します。",
-                ShowDayFiveShotgunInformation);
+                ShowST05ShotgunInformation);
             dialogueUi?.ShowSkipButton(true);
         }
 
-        private void ShowDayFiveShotgunInformation()
+        private void ShowST05ShotgunInformation()
         {
             if (activeFlow != ScenarioFlow.DayTenMarcus)
             {
                 return;
             }
 
-            dayFiveState = ST05State.ShotgunInformation;
+            st05State = ST05State.ShotgunInformation;
             tutorialManager.ShowInformation(
                 "ショットガン",
                 "ショットガンは近距離で高い威力を発揮します。\n\n複数の敵をまとめて攻撃できます。",
-                BeginDayFiveClosingDialogue);
+                BeginST05ClosingDialogue);
             dialogueUi?.ShowSkipButton(true);
         }
 
-        private void BeginDayFiveClosingDialogue()
+        private void BeginST05ClosingDialogue()
         {
             if (activeFlow != ScenarioFlow.DayTenMarcus)
             {
                 return;
             }
 
-            dayFiveState = ST05State.ClosingDialogue;
+            st05State = ST05State.ClosingDialogue;
             dialogueUi?.ShowTutorial(false);
             dialogueUi?.ShowBackground(true);
             dialogueManager.StartDialogue(
-                dayFiveSequence,
-                DayFiveClosingStartIndex,
-                DayFiveClosingLineCount);
+                st05Sequence,
+                ST05ClosingStartIndex,
+                ST05ClosingLineCount);
         }
 
-        private void PerformDayFiveBaseMove()
+        private void PerformST05BaseMove()
         {
-            if (dayFiveBaseMoved)
+            if (st05BaseMoved)
             {
                 return;
             }
 
-            dayFiveBaseMoved = true;
-            dayFiveBaseMove?.Invoke();
+            st05BaseMoved = true;
+            st05BaseMove?.Invoke();
         }
 
-        private void UnlockDayFiveMarcus()
+        private void UnlockST05Marcus()
         {
-            if (dayFiveMarcusUnlocked)
+            if (st05MarcusUnlocked)
             {
                 return;
             }
 
-            dayFiveMarcusUnlocked = true;
-            dayFiveUnlockMarcus?.Invoke();
+            st05MarcusUnlocked = true;
+            st05UnlockMarcus?.Invoke();
         }
 
-        private void CompleteDayFiveScenario()
+        private void CompleteST05Scenario()
         {
             if (activeFlow != ScenarioFlow.DayTenMarcus)
             {
@@ -1473,27 +1473,27 @@ namespace ZombieDefense
             }
 
             // As in ST03, a skip still moves the base and unlocks Marcus, each at most once.
-            PerformDayFiveBaseMove();
-            UnlockDayFiveMarcus();
-            dayFiveState = ST05State.Completed;
-            Action callback = dayFiveFinished;
+            PerformST05BaseMove();
+            UnlockST05Marcus();
+            st05State = ST05State.Completed;
+            Action callback = st05Finished;
             activeFlow = ScenarioFlow.None;
-            ClearDayFiveRuntime();
+            ClearST05Runtime();
             RestoreScenarioState(true);
             callback?.Invoke();
         }
 
-        private void ClearDayFiveRuntime()
+        private void ClearST05Runtime()
         {
             dialogueUi?.CancelFade();
             tutorialManager?.StopTutorial();
-            dayFiveSequence = null;
-            dayFiveState = ST05State.None;
-            dayFiveBaseMove = null;
-            dayFiveUnlockMarcus = null;
-            dayFiveFinished = null;
-            dayFiveBaseMoved = false;
-            dayFiveMarcusUnlocked = false;
+            st05Sequence = null;
+            st05State = ST05State.None;
+            st05BaseMove = null;
+            st05UnlockMarcus = null;
+            st05Finished = null;
+            st05BaseMoved = false;
+            st05MarcusUnlocked = false;
         }
 
         private void BeginST06BaseMove()
@@ -2010,15 +2010,15 @@ namespace ZombieDefense
                     break;
 
                 case ScenarioFlow.DayThreeEmily:
-                    HandleDayThreeDialogueFinished();
+                    HandleST03DialogueFinished();
                     break;
 
                 case ScenarioFlow.DaySixNpc:
-                    BeginDayFourInformation();
+                    BeginST04Information();
                     break;
 
                 case ScenarioFlow.DayTenMarcus:
-                    HandleDayFiveDialogueFinished();
+                    HandleST05DialogueFinished();
                     break;
 
                 case ScenarioFlow.DayFifteenSophia:
@@ -2045,34 +2045,34 @@ namespace ZombieDefense
             }
         }
 
-        private void HandleDayThreeDialogueFinished()
+        private void HandleST03DialogueFinished()
         {
-            switch (dayThreeState)
+            switch (st03State)
             {
                 case ST03State.OpeningDialogue:
-                    BeginDayThreeBaseMove();
+                    BeginST03BaseMove();
                     break;
                 case ST03State.MeetingDialogue:
-                    BeginDayThreeNpcDialogue();
+                    BeginST03NpcDialogue();
                     break;
                 case ST03State.NpcDialogue:
-                    BeginDayThreeInformation();
+                    BeginST03Information();
                     break;
             }
         }
 
-        private void HandleDayFiveDialogueFinished()
+        private void HandleST05DialogueFinished()
         {
-            switch (dayFiveState)
+            switch (st05State)
             {
                 case ST05State.OpeningDialogue:
-                    BeginDayFiveBaseMove();
+                    BeginST05BaseMove();
                     break;
                 case ST05State.MeetingDialogue:
-                    BeginDayFiveInformation();
+                    BeginST05Information();
                     break;
                 case ST05State.ClosingDialogue:
-                    CompleteDayFiveScenario();
+                    CompleteST05Scenario();
                     break;
             }
         }
@@ -2149,19 +2149,19 @@ namespace ZombieDefense
 
             if (activeFlow == ScenarioFlow.DayThreeEmily)
             {
-                CompleteDayThreeScenario();
+                CompleteST03Scenario();
                 return;
             }
 
             if (activeFlow == ScenarioFlow.DaySixNpc)
             {
-                CompleteDayFourScenario();
+                CompleteST04Scenario();
                 return;
             }
 
             if (activeFlow == ScenarioFlow.DayTenMarcus)
             {
-                CompleteDayFiveScenario();
+                CompleteST05Scenario();
                 return;
             }
 
