@@ -340,16 +340,16 @@ namespace ZombieDefense
                 // elapsed counts up from 0 to attackMotionDuration. The branches below split it
                 // into windup, hit and recovery using the current motion durations.
                 float elapsed = attackMotionDuration - attackTimer;
-                float washupDuration = AttackWindupDuration;
+                float windupDuration = AttackWindupDuration;
                 float swingDuration = AttackHitDuration;
                 float recoveryDuration = AttackRecoveryDuration;
                 float attackAngle;
-                if (elapsed < washupDuration)
-                    attackAngle = Mathf.Lerp(0f, motionAdjustment.attackWindupAngle, Mathf.Clamp01(elapsed / washupDuration));
-                else if (elapsed < washupDuration + swingDuration)
-                    attackAngle = Mathf.Lerp(motionAdjustment.attackWindupAngle, motionAdjustment.attackSwingAngle, Mathf.Clamp01((elapsed - washupDuration) / swingDuration));
+                if (elapsed < windupDuration)
+                    attackAngle = Mathf.Lerp(0f, motionAdjustment.attackWindupAngle, Mathf.Clamp01(elapsed / windupDuration));
+                else if (elapsed < windupDuration + swingDuration)
+                    attackAngle = Mathf.Lerp(motionAdjustment.attackWindupAngle, motionAdjustment.attackSwingAngle, Mathf.Clamp01((elapsed - windupDuration) / swingDuration));
                 else
-                    attackAngle = Mathf.Lerp(motionAdjustment.attackSwingAngle, 0f, Mathf.Clamp01((elapsed - washupDuration - swingDuration) / recoveryDuration));
+                    attackAngle = Mathf.Lerp(motionAdjustment.attackSwingAngle, 0f, Mathf.Clamp01((elapsed - windupDuration - swingDuration) / recoveryDuration));
                 // This arm pose is overwritten in the same frame by ApplyAimAndWeapon when the
                 // character is not a zombie.
                 Pose(CharacterPartType.RightArm, attackAngle, Vector2.zero);

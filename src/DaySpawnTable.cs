@@ -132,14 +132,14 @@ namespace ZombieDefense
 
         public static string BuildSummary(int day, float multiplier)
         {
-            int[] countsData = BuildScaledCounts(Get(day), multiplier);
+            int[] counts = BuildScaledCounts(Get(day), multiplier);
 
-            return "N:" + countsData[0] + " "
-                + "F:" + countsData[1] + " "
-                + "T:" + countsData[2] + " "
-                + "B:" + countsData[3] + " "
-                + "E:" + countsData[4] + " "
-                + "M:" + countsData[5];
+            return "N:" + counts[0] + " "
+                + "F:" + counts[1] + " "
+                + "T:" + counts[2] + " "
+                + "B:" + counts[3] + " "
+                + "E:" + counts[4] + " "
+                + "M:" + counts[5];
         }
 
         private static void AddEnemies(List<EnemyType> list, EnemyType type, int count)

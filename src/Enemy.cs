@@ -685,9 +685,9 @@ namespace ZombieDefense
                 return;
             }
 
-            Vector2 targetPosition = GetMeleeAttackPosition(target.position);
+            Vector2 attackPosition = GetMeleeAttackPosition(target.position);
             Vector2 current = transform.position;
-            Vector2 next = Vector2.MoveTowards(current, targetPosition, EnemyCatalog.GetMoveSpeed(data) * Time.deltaTime);
+            Vector2 next = Vector2.MoveTowards(current, attackPosition, EnemyCatalog.GetMoveSpeed(data) * Time.deltaTime);
             visual?.SetMoving(true);
             UpdateBurstFacing(next.x - current.x);
             transform.position = next;

@@ -45,16 +45,15 @@ namespace ZombieDefense
             spawnIndex = 0;
             aliveEnemies.Clear();
 
-            // Named as a speed multiplier but read from the enemy-count multiplier; both the spawn
-            // list and the summary receive the same value.
-            float speedMultiplier = GameManager.Instance.GetCurrentEnemyCountMultiplier();
+            // Both the spawn list and the summary receive the same value.
+            float enemyCountMultiplier = GameManager.Instance.GetCurrentEnemyCountMultiplier();
 
-            spawnQueue.AddRange(DaySpawnTable.BuildSpawnList(day, speedMultiplier));
+            spawnQueue.AddRange(DaySpawnTable.BuildSpawnList(day, enemyCountMultiplier));
             // Boundaries are computed from the final queue length, so they follow whatever count
             // the multiplier produced.
             waveBoundaries = BuildWaveBoundaries(day, spawnQueue.Count);
             nextWaveBoundaryIndex = 0;
-            CurrentSpawnSummary = DaySpawnTable.BuildSummary(day, speedMultiplier);
+            CurrentSpawnSummary = DaySpawnTable.BuildSummary(day, enemyCountMultiplier);
             spawnRoutine = StartCoroutine(SpawnEnemies());
         }
 

@@ -100,11 +100,11 @@ namespace ZombieDefense
             GameManager manager = GameManager.Instance;
             // Any state other than Battle or Paused, a missing manager, expiry or leaving the
             // stage removes the projectile.
-            bool outsideStage = manager == null
+            bool shouldExpire = manager == null
                 || manager.State != GameState.Battle && manager.State != GameState.Paused
                 || Time.time >= expiresAt
                 || IsOutsideStage();
-            if (outsideStage)
+            if (shouldExpire)
             {
                 Expire();
                 return;
@@ -151,9 +151,9 @@ namespace ZombieDefense
                 return;
 
             int otherLayer = other.gameObject.layer;
-            bool isBarrier = otherLayer == LayerMask.NameToLayer(HitboxLayerUtility.Wall)
+            bool isWallOrGround = otherLayer == LayerMask.NameToLayer(HitboxLayerUtility.Wall)
                 || otherLayer == LayerMask.NameToLayer(HitboxLayerUtility.Ground);
-            if (isBarrier)
+            if (isWallOrGround)
             {
                 Expire();
                 return;
@@ -219,13 +219,13 @@ namespace ZombieDefense
             if (stage == null)
                 return Mathf.Abs(transform.position.x) > 100f || Mathf.Abs(transform.position.y) > 100f;
 
-            int floorIndex = stage.FindNearestFloor(transform.position.y);
-            if (!stage.TryGetFloorBounds(floorIndex, out float left, out float right))
+            int floorNumber = stage.FindNearestFloor(transform.position.y);
+            if (!stage.TryGetFloorBounds(floorNumber, out float left, out float right))
                 return false;
 
             return transform.position.x < left - 2f
                 || transform.position.x > right + 2f
-                || Mathf.Abs(transform.position.y - stage.GetFloorY(floorIndex)) > 8f;
+                || Mathf.Abs(transform.position.y - stage.GetFloorY(floorNumber)) > 8f;
         }
 
         /// <summary>

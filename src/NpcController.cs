@@ -109,7 +109,7 @@ namespace ZombieDefense
                 visual.AimAt(new Vector3(target.HurtCenterWorldPosition.x, target.HurtCenterWorldPosition.y, 0f));
             }
 
-            // A reload start time of zero means no reload is running; the first empty frame
+            // A reload end time of zero means no reload is running; the first empty frame
             // schedules one and plays its sound once.
             if (ammo <= 0)
             {

@@ -89,7 +89,7 @@ namespace ZombieDefense
             {
                 if (stage.stageId == stageId)
                 {
-                    RefreshScaleValues(stage);
+                    ClampFloorCount(stage);
                     return stage;
                 }
             }
@@ -246,11 +246,11 @@ namespace ZombieDefense
                 });
             }
 
-            RefreshScaleValues(stage);
+            ClampFloorCount(stage);
             return stage;
         }
 
-        private static void RefreshScaleValues(StageLayoutData stage)
+        private static void ClampFloorCount(StageLayoutData stage)
         {
             // floorCount is clamped to 1..4 to match the four floors created by default.
             stage.floorCount = Mathf.Clamp(stage.floorCount, 1, 4);

@@ -663,7 +663,7 @@ namespace ZombieDefense
             // An empty or null array is not an error here, because lookups then fall back to the
             // legacy single point.
             if (points == null || points.Count == 0) return;
-            var rendererAssignments = new HashSet<Transform>();
+            var seenPoints = new HashSet<Transform>();
             for (int i = 0; i < points.Count; i++)
             {
                 var point = points[i];
@@ -672,7 +672,7 @@ namespace ZombieDefense
                     issues.Add($"{side} enemy spawn point {i + 1} is missing");
                     continue;
                 }
-                if (!rendererAssignments.Add(point))
+                if (!seenPoints.Add(point))
                 {
                     issues.Add($"{side} enemy spawn point {i + 1} is duplicated");
                 }

@@ -204,8 +204,8 @@ namespace ZombieDefense
             // Shifts by the gap between the requested point and the rendered bounds centre, so
             // off-centre pivots still end up centred. This must run after scaling, because the
             // bounds depend on the scale.
-            Vector3 center = (Vector3)position - renderer.bounds.center;
-            target.transform.position += center;
+            Vector3 offset = (Vector3)position - renderer.bounds.center;
+            target.transform.position += offset;
             return target;
         }
 

@@ -949,16 +949,16 @@ namespace ZombieDefense
             // An existing EventSystem is reused; creating a second one would conflict. The Input
             // System module is added when it is missing, so UI navigation works with the new Input
             // System.
-            EventSystem existingEventSystem = Object.FindAnyObjectByType<EventSystem>();
-            if (existingEventSystem == null)
+            EventSystem eventSystem = Object.FindAnyObjectByType<EventSystem>();
+            if (eventSystem == null)
             {
                 GameObject eventSystemGo = new GameObject("EventSystem");
-                existingEventSystem = eventSystemGo.AddComponent<EventSystem>();
+                eventSystem = eventSystemGo.AddComponent<EventSystem>();
             }
 
-            if (existingEventSystem.GetComponent<InputSystemUIInputModule>() == null)
+            if (eventSystem.GetComponent<InputSystemUIInputModule>() == null)
             {
-                existingEventSystem.gameObject.AddComponent<InputSystemUIInputModule>();
+                eventSystem.gameObject.AddComponent<InputSystemUIInputModule>();
             }
         }
 
@@ -1491,12 +1491,12 @@ namespace ZombieDefense
             rect.sizeDelta = size;
             ConfigureButton(button, label, action);
             ApplyButtonStyle(button, style, interactable);
-            TextMeshProUGUI label2 = button.GetComponentInChildren<TextMeshProUGUI>();
-            label2.fontSize = 17f;
-            label2.enableAutoSizing = true;
-            label2.fontSizeMin = 11f;
-            label2.fontSizeMax = 16f;
-            label2.rectTransform.sizeDelta = size - new Vector2(12f, 4f);
+            TextMeshProUGUI labelText = button.GetComponentInChildren<TextMeshProUGUI>();
+            labelText.fontSize = 17f;
+            labelText.enableAutoSizing = true;
+            labelText.fontSizeMin = 11f;
+            labelText.fontSizeMax = 16f;
+            labelText.rectTransform.sizeDelta = size - new Vector2(12f, 4f);
         }
 
         /// <summary>
