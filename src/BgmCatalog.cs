@@ -45,7 +45,7 @@ namespace ZombieDefense
         /// </summary>
         public static BgmTrack GetStageTrack(int day)
         {
-            if (day < 1 || day > 25)
+            if (day < GameManager.FirstPlayableDay || day > GameManager.LastPlayableDay)
             {
                 return BgmTrack.None;
             }

@@ -183,18 +183,18 @@ namespace ZombieDefense
             visualRoot.SetParent(transform, false);
             // The numbers passed here are sorting orders. Legs at 100/110 sit behind the body at
             // 200, and arms at 300/310 sit in front. The right side draws above the left.
-            CreatePart(CharacterPartType.LeftLeg, "P5_LeftLeg", new Vector2(-0.13f, 0f), 100);
-            CreatePart(CharacterPartType.RightLeg, "P4_RightLeg", new Vector2(0.13f, 0f), 110);
-            CreatePart(CharacterPartType.HeadBody, "P1_HeadBody", Vector2.zero, 200);
-            CreatePart(CharacterPartType.LeftArm, "P3_LeftArm", new Vector2(-0.18f, 0.62f), 300);
-            CreatePart(CharacterPartType.RightArm, "P2_RightArm", new Vector2(0.18f, 0.62f), 310);
+            CreatePart(CharacterPartType.LeftLeg, "P5_LeftLeg", new Vector2(-0.13f, 0f), RenderLayerUtility.LeftLegOrder);
+            CreatePart(CharacterPartType.RightLeg, "P4_RightLeg", new Vector2(0.13f, 0f), RenderLayerUtility.RightLegOrder);
+            CreatePart(CharacterPartType.HeadBody, "P1_HeadBody", Vector2.zero, RenderLayerUtility.BodyOrder);
+            CreatePart(CharacterPartType.LeftArm, "P3_LeftArm", new Vector2(-0.18f, 0.62f), RenderLayerUtility.LeftArmOrder);
+            CreatePart(CharacterPartType.RightArm, "P2_RightArm", new Vector2(0.18f, 0.62f), RenderLayerUtility.RightArmOrder);
             if (kind != CharacterVisualKind.Zombie)
             {
                 weaponRoot = new GameObject("Weapon").transform; weaponRoot.SetParent(visualRoot, false);
                 weaponPivot = new GameObject("WeaponPivot").transform; weaponPivot.SetParent(weaponRoot, false);
                 weaponSpriteTransform = new GameObject("WeaponSprite").transform; weaponSpriteTransform.SetParent(weaponPivot, false);
                 weaponRenderer = weaponSpriteTransform.gameObject.AddComponent<SpriteRenderer>();
-                RenderLayerUtility.Apply(weaponRenderer, "Weapon", 0);
+                RenderLayerUtility.Apply(weaponRenderer, "Weapon", RenderLayerUtility.WeaponOrder);
                 muzzlePoint = new GameObject("MuzzlePoint").transform; muzzlePoint.SetParent(weaponPivot, false);
                 // This must be recorded before SetWeapon, because ApplyAimAndWeapon restores the
                 // sprite rotation from this base value.
@@ -219,11 +219,11 @@ namespace ZombieDefense
             if (kind == CharacterVisualKind.Zombie) visualRoot.localPosition = visualRootBasePosition + Vector3.up * bindings.VisualGroundOffset;
             visualRootBaseScale = visualRoot.localScale;
             characterRootBaseScale = bindings.CharacterRoot.localScale;
-            BindPart(CharacterPartType.LeftLeg, bindings.LeftLeg, 100);
-            BindPart(CharacterPartType.RightLeg, bindings.RightLeg, 110);
-            BindPart(CharacterPartType.HeadBody, bindings.HeadBody, 200);
-            BindPart(CharacterPartType.LeftArm, bindings.LeftArm, 300);
-            BindPart(CharacterPartType.RightArm, bindings.RightArm, 310);
+            BindPart(CharacterPartType.LeftLeg, bindings.LeftLeg, RenderLayerUtility.LeftLegOrder);
+            BindPart(CharacterPartType.RightLeg, bindings.RightLeg, RenderLayerUtility.RightLegOrder);
+            BindPart(CharacterPartType.HeadBody, bindings.HeadBody, RenderLayerUtility.BodyOrder);
+            BindPart(CharacterPartType.LeftArm, bindings.LeftArm, RenderLayerUtility.LeftArmOrder);
+            BindPart(CharacterPartType.RightArm, bindings.RightArm, RenderLayerUtility.RightArmOrder);
             if (kind != CharacterVisualKind.Zombie)
             {
                 weaponRoot = bindings.WeaponRoot; weaponPivot = bindings.WeaponPivot; weaponRenderer = bindings.WeaponSpriteRenderer; weaponSpriteTransform = weaponRenderer.transform; muzzlePoint = bindings.MuzzlePoint;

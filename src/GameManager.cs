@@ -71,7 +71,7 @@ namespace ZombieDefense
         public string EquippedWeaponId { get; private set; } = "handgun";
         public string SelectedSpecialUpgradeId { get; private set; } = "";
         public int EntranceBarrierHp { get; private set; } = 150;
-        public int CommunicationEquipmentHp { get; private set; } = 400;
+        public int CommunicationEquipmentHp { get; private set; } = CommunicationEquipment.DefaultMaximumHp;
         public string SelectedRushId { get; private set; } = "none";
 
         private Transform worldRoot;
@@ -263,7 +263,7 @@ namespace ZombieDefense
             SelectedSpecialUpgradeId = "";
             BarrierLevel = 0;
             EntranceBarrierHp = BarrierMaxHp;
-            CommunicationEquipmentHp = 400;
+            CommunicationEquipmentHp = CommunicationEquipment.DefaultMaximumHp;
             savedBarrierHps = BarrierManager.BuildFullHpArray(CurrentDay, BarrierMaxHp);
             savedBarrierStates = BarrierManager.BuildFullStateArray(CurrentDay, BarrierMaxHp, savedBarrierHps);
             SelectedRushId = "none";
@@ -699,7 +699,7 @@ namespace ZombieDefense
                 return false;
             }
 
-            if (!TrySpendTokens(500))
+            if (!TrySpendTokens(NpcCatalog.DedicatedWeaponCost))
             {
                 return false;
             }
@@ -1046,7 +1046,7 @@ namespace ZombieDefense
         public bool TryUpgradeCommunication()
         {
             // Communication levels run from 0 to 5.
-            if (CommunicationLevel >= 5)
+            if (CommunicationLevel >= CommunicationCatalog.MaxLevel)
             {
                 return false;
             }
@@ -1394,8 +1394,8 @@ namespace ZombieDefense
             // 0 or a negative value is treated as a missing field and gives full HP (400), not
             // broken equipment. Valid values are kept within 1..400.
             CommunicationEquipmentHp = data.communicationEquipmentHp > 0
-                ? Mathf.Clamp(data.communicationEquipmentHp, 1, 400)
-                : 400;
+                ? Mathf.Clamp(data.communicationEquipmentHp, 1, CommunicationEquipment.DefaultMaximumHp)
+                : CommunicationEquipment.DefaultMaximumHp;
             // savedBarrierHps is loaded first so that EnsureSavedBarrierStates can fall back to it
             // when the save has no per-barrier states.
             savedBarrierHps = LoadBarrierHps(data.barrierCurrentHps);
@@ -1404,7 +1404,7 @@ namespace ZombieDefense
             // EntranceBarrierHp with the first barrier's HP.
             EnsureSavedBarrierStates();
             SelectedRushId = RushCatalog.Get(data.selectedRushId).Id;
-            CommunicationLevel = Mathf.Clamp(data.communicationLevel, 0, 5);
+            CommunicationLevel = Mathf.Clamp(data.communicationLevel, 0, CommunicationCatalog.MaxLevel);
             LoadDayClearRewardGrantedDays(data.dayClearRewardGrantedDays);
             // Story flags are inferred from the day as well as read, so a save without them does
             // not replay scenes from earlier days.

@@ -7,8 +7,7 @@ namespace ZombieDefense
     public sealed class GameScaleSettings
     {
         /// <summary>
-        /// Matches GameScaleSettingsDatabase.PixelsPerUnit, which returns its own literal 16 rather
-        /// than this constant, so the two must be changed together.
+        /// Also returned by GameScaleSettingsDatabase.PixelsPerUnit.
         /// </summary>
         public const float PixelsPerUnit = 16f;
 

@@ -38,7 +38,7 @@ namespace ZombieDefense
         {
             get
             {
-                return 16f;
+                return GameScaleSettings.PixelsPerUnit;
             }
         }
 

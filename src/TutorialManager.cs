@@ -424,7 +424,7 @@ namespace ZombieDefense
             if (renderer.sprite == null)
                 renderer.sprite = PlaceholderArt.SquareSprite;
             renderer.color = hasHandgunVisual ? Color.white : new Color(0.9f, 0.85f, 0.2f);
-            RenderLayerUtility.Apply(renderer, "Weapon", 0);
+            RenderLayerUtility.Apply(renderer, "Weapon", RenderLayerUtility.WeaponOrder);
 
             var pickup = root.AddComponent<TutorialWeaponPickup>();
             pickup.player = targetPlayer;

@@ -1215,7 +1215,7 @@ namespace ZombieDefense
             ConfigureFixedButton(returnTitleIndex, "タイトルへ戻る", game.ShowTitle, new Vector2(0.62f, 0.06f), false);
             // Only the span between the last content button and the fixed buttons is hidden; the
             // two fixed buttons at 40 and 41 must stay visible.
-            HideUnusedPreparationButtons(index, 40);
+            HideUnusedPreparationButtons(index, startDayIndex);
             // This runs last because it only disables buttons that are currently active, so it
             // must follow the visibility changes above.
             ApplyPreparationInputState();
@@ -1391,7 +1391,7 @@ namespace ZombieDefense
                 // price of 500 matches the one shown in BuildNpcButtonLabel.
                 bool canPurchaseWeapon = game.IsNpcJoined(capturedNpc.Id)
                     && !game.HasNpcWeapon(capturedNpc.Id)
-                    && game.Tokens >= 500;
+                    && game.Tokens >= NpcCatalog.DedicatedWeaponCost;
                 var npcWeaponStyle = isCurrentlyActive
                     ? ButtonStyle.Owned
                     : canPurchaseWeapon
@@ -1415,11 +1415,11 @@ namespace ZombieDefense
         {
             // The next level is capped at 5 so that the catalog lookup below stays within range
             // when the communication level is already at maximum.
-            int nextLevel = Mathf.Min(game.CommunicationLevel + 1, 5);
+            int nextLevel = Mathf.Min(game.CommunicationLevel + 1, CommunicationCatalog.MaxLevel);
             ConfigureContentButton(ref buttonIndex, string.Format("現在Lv{0} x{1:0.0}", game.CommunicationLevel, game.Communication.EnemyMultiplier), () => { }, ButtonStyle.Info, false);
             ConfigureContentButton(
                 ref buttonIndex,
-                game.CommunicationLevel >= 5
+                game.CommunicationLevel >= CommunicationCatalog.MaxLevel
                     ? "次: 最大"
                     : string.Format(
                         "{0} x{1:0.0}",
@@ -1431,7 +1431,7 @@ namespace ZombieDefense
             // At maximum level this still reads the cost of level 5; canUpgrade ignores that value
             // because the level check fails first.
             int upgradeCost = CommunicationCatalog.GetUpgradeCost(nextLevel);
-            bool canUpgrade = game.CommunicationLevel < 5 && game.Tokens >= upgradeCost;
+            bool canUpgrade = game.CommunicationLevel < CommunicationCatalog.MaxLevel && game.Tokens >= upgradeCost;
             ConfigureContentButton(ref buttonIndex, BuildCommunicationButtonLabel(game), () => game.TryUpgradeCommunication(), canUpgrade ? ButtonStyle.Upgrade : ButtonStyle.Disabled, canUpgrade);
         }
 
@@ -1599,7 +1599,7 @@ namespace ZombieDefense
             int upgradeCost = NextWeaponUpgradeCost(currentLevel);
             // The level cap of 5 is checked here because the cost for a maxed upgrade is 0 and
             // would otherwise always look affordable.
-            bool canUpgrade = currentLevel < 5 && game.Tokens >= upgradeCost;
+            bool canUpgrade = currentLevel < GameManager.WeaponUpgradeMaxLevel && game.Tokens >= upgradeCost;
             ConfigureContentButton(
                 ref buttonIndex,
                 BuildUpgradeButtonLabel(game, upgradeType),
@@ -1664,9 +1664,9 @@ namespace ZombieDefense
         {
             int currentLevel = game.GetWeaponUpgradeLevel(game.EquippedWeaponId, upgradeType);
             string name = GetUpgradeDisplayName(game.EquippedWeaponId, upgradeType);
-            if (currentLevel >= 5)
+            if (currentLevel >= GameManager.WeaponUpgradeMaxLevel)
             {
-                return string.Format("{0} 最大Lv{1}", name, 5);
+                return string.Format("{0} 最大Lv{1}", name, GameManager.WeaponUpgradeMaxLevel);
             }
 
             return UiTextFormatter.FormatPricedAction(string.Format("{0} Lv{1}", name, currentLevel + 1), NextWeaponUpgradeCost(currentLevel));
@@ -1696,7 +1696,7 @@ namespace ZombieDefense
 
         private static string BuildCommunicationButtonLabel(GameManager game)
         {
-            if (game.CommunicationLevel >= 5)
+            if (game.CommunicationLevel >= CommunicationCatalog.MaxLevel)
             {
                 return string.Format(
                     "{0} x{1:0.0}",
@@ -1721,11 +1721,11 @@ namespace ZombieDefense
                 return npc.DisplayName + " 遭遇済み";
             }
 
-            string purchaseState = game.Tokens >= 500
+            string purchaseState = game.Tokens >= NpcCatalog.DedicatedWeaponCost
                 ? "購入可能"
                 : "資金不足";
             return npc.DisplayName + " 武器未支給\nNPC専用武器：" + weaponName
-                + " - " + UiTextFormatter.FormatTokens(500) + "（" + purchaseState + "）";
+                + " - " + UiTextFormatter.FormatTokens(NpcCatalog.DedicatedWeaponCost) + "（" + purchaseState + "）";
         }
 
         private static int GetActiveNpcCount(GameManager game)
