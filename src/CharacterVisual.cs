@@ -470,8 +470,7 @@ namespace ZombieDefense
             weaponSpriteTransform.localScale = Vector3.Scale(weaponSpriteBaseScale, new Vector3(weaponAdjustment.scale.x, weaponAdjustment.scale.y, 1f));
             // The muzzle is given the same pivot compensation as the sprite, so it stays fixed on
             // the drawn barrel.
-            Vector3 muzzleOffset = muzzleBasePosition + (Vector3)weaponAdjustment.muzzleOffset - (Vector3)weaponAdjustment.pivot;
-            muzzlePoint.localPosition = muzzleOffset;
+            muzzlePoint.localPosition = muzzleBasePosition + (Vector3)weaponAdjustment.muzzleOffset - (Vector3)weaponAdjustment.pivot;
             muzzlePoint.localRotation = muzzleBaseRotation;
         }
 

@@ -1329,7 +1329,7 @@ namespace ZombieDefense
         {
             CurrentDay = Mathf.Clamp(data.currentDay, FirstPlayableDay, LastPlayableDay);
             SelectedPlayerGender = Enum.IsDefined(typeof(PlayerGender), data.playerGender)
-                ? (PlayerGender)data.playerGender
+                ? data.playerGender
                 : PlayerGender.Male;
             Tokens = Mathf.Max(0, data.tokens);
             weaponUpgrades.Clear();

@@ -409,7 +409,7 @@ namespace ZombieDefense
 
         private bool ReadFireHeld()
         {
-            if ((Mouse.current != null && Mouse.current.leftButton.isPressed))
+            if (Mouse.current != null && Mouse.current.leftButton.isPressed)
             {
                 return true;
             }
