@@ -1232,7 +1232,7 @@ namespace ZombieDefense
             // At least 7 units tall. Otherwise it is the building height plus 7.
             float backgroundHeight = Mathf.Max(7f, topY - groundY + 7f);
 
-            if (!StageVisualRuntime.CreatePhaseOneVisuals(worldRoot, floorCount))
+            if (!StageVisualRuntime.CreateVisuals(worldRoot, floorCount))
             {
             GameObject background = PlaceholderArt.CreateBox(
                 "Background",

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace ZombieDefense
 {
     /// <summary>
-    /// Builds the phase-one backdrop and base sprites under the world root, each scaled to fit
+    /// Builds the backdrop and base sprites under the world root, each scaled to fit
     /// inside a box.
     /// </summary>
     public static class StageVisualRuntime
@@ -14,7 +14,7 @@ namespace ZombieDefense
         /// Returns true only if at least one sprite object was created. It returns false without
         /// creating anything when the config or root is missing.
         /// </summary>
-        public static bool CreatePhaseOneVisuals(
+        public static bool CreateVisuals(
             Transform worldRoot,
             int floorCount)
         {
